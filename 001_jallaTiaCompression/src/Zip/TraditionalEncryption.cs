@@ -1,0 +1,37 @@
+using System;
+
+namespace jallaTia.Compression.Zip
+{
+	internal class TraditionalEncryption
+	{
+		internal static uint[] m_keys;
+
+		internal static void ResetPassword(string password)
+		{
+			// These three values are the fixed starting keys; each password character then updates
+			// them.
+			m_keys = new uint[] { 305419896, 591751049, 878082192 };
+			for (int i = 0; i < password.Length; i++)
+				UpdateKeys((byte)password[i]);
+		}
+
+		internal static void UpdateKeys(byte passwordChar)
+		{
+			m_keys[0] = Core.Crc32Generator.Compute(m_keys[0], passwordChar);
+			// Only the low byte of key 0 is added to key 1.
+			m_keys[1] = (uint)(m_keys[1] + (byte)m_keys[0]);
+			// uint arithmetic wraps modulo 2^32 here.
+			m_keys[1] = (uint)(m_keys[1] * 134775813 + 1);
+			m_keys[2] = Core.Crc32Generator.Compute(m_keys[2], (byte)(m_keys[1] >> 24));
+		}
+
+		internal static byte EncryptDecryptByte()
+		{
+			UInt32 keyIntVal;
+
+			// Setting bit 1 keeps the product from being zero.
+			keyIntVal = (uint)(m_keys[2] & 0xffff) | 2;
+			return (byte)((keyIntVal * (keyIntVal ^ 1)) >> 8);
+		}
+	}
+}

@@ -324,7 +324,8 @@ namespace jallaTia.devCC.Runtime
 	                }
 					if( step < 0 )
 					{
-		                Trace.TraceToDebug( @"Syntax Error {0}", currentSymbol.m_value );
+		                Trace.TraceToDebug( @"Syntax Error {0}", currentSymbol );
+						StopParser();
 						break;
 					}
 				}

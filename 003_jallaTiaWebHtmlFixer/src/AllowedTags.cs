@@ -243,6 +243,10 @@ namespace jallaTia.Web.HtmlFixer
 		{
 			AddTag(tagName, null, false);
 		}
+		private static void AddTag(string tagName, string[] attributes)
+		{
+			AddTag(tagName, attributes, false);
+		}
 		private static void AddTag(string tagName, string[] attributes, bool addCommonEventAtributes, params string[] additionalEventAttributes)
 		{
 			ElementInfo eInfo = new ElementInfo();

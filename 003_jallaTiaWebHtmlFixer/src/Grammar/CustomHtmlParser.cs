@@ -46,20 +46,20 @@ namespace jallaTia.Web.HtmlFixer.Grammar
                     case TokenType.SCRIPT_FULL:
                     case TokenType.SCRIPT_START:
                     {
-                        // Script keeps its body text. Style and CDATA below keep no body.
+                        // Script, style and CDATA keep their body text.
                         tagQueue.Add(new SpecialTag("script", ExtractParameters(tok.Match.Groups), tok.Match.Groups["content"].Value));
                         break;
                     }
                     case TokenType.STYLE_FULL:
                     case TokenType.STYLE_START:
                     {
-                        tagQueue.Add(new SpecialTag("style", ExtractParameters(tok.Match.Groups)));
+                        tagQueue.Add(new SpecialTag("style", ExtractParameters(tok.Match.Groups), tok.Match.Groups["content"].Value));
                         break;
                     }
                     case TokenType.CDATA_FULL:
                     case TokenType.CDATA_START:
                     {
-                        tagQueue.Add(new SpecialTag("CDATA", ""));
+                        tagQueue.Add(new SpecialTag("CDATA", tok.Match.Groups["content"].Value));
                         break;
                     }
                     case TokenType.TAG_START:

@@ -25,6 +25,8 @@ namespace jallaTia.Web.HtmlFixer.TagTypes {
 			if(m_parameters != null) {
 				foreach(TagParameter tp in m_parameters)
 				{
+					if (m_stripOptions.RemoveInlineStyles && string.Compare(tp.m_paramName,"style",true)==0)
+						continue;
 					if (AllowedTags.isAllowedAttribute(m_tagName,tp.m_paramName) || !m_stripOptions.RemoveUnknownAttributes) {
 						
 						

@@ -135,13 +135,14 @@ namespace jallaTia.Compression.Core
 
 		/// <summary>
 		/// A block is closed after 65535 tokens, which is one less than the buffers hold, leaving a
-		/// slot for the EOB token.
+		/// slot for the EOB token. Without compression a block holds no more than the window keeps
+		/// after a slide, so Store still finds its bytes there.
 		/// </summary>
 		public bool Full
 		{
 			get
 			{
-				return (m_tokenCount >= (MaxStoredBlock)); 
+				return (m_tokenCount >= (m_compressionLevel == CompressionLevel.NoCompression ? DeflateWindow.WindowSize : MaxStoredBlock)); 
 			}
 		}
 		
@@ -149,7 +150,7 @@ namespace jallaTia.Compression.Core
 		{
 			get
 			{
-				return (MaxTokenCount - m_tokenCount); 
+				return ((m_compressionLevel == CompressionLevel.NoCompression ? DeflateWindow.WindowSize : MaxTokenCount) - m_tokenCount); 
 			}
 		}
 		
@@ -485,12 +486,12 @@ namespace jallaTia.Compression.Core
 			{
 				case CompressionStreamHeader.ZLibHeader:
 					
-					// Adler-32 checksum
+					// Adler-32 checksum, most significant byte first
 					if(m_output.GetAvailableBits() < 32)
 					{
 						return false;
 					}
-					m_output.Write((int)m_checksumGenerator.Checksum, false);
+					m_output.Write((int)m_checksumGenerator.Checksum, true);
 					m_state = DeflateState.Done;
 					return true;
 

@@ -84,9 +84,12 @@ namespace jallaTia.Compression.Core
             get { return (WindowBufferSize - m_end);}
         }
 
+        /// <summary>
+        /// The bytes before the cursor that are still in the window.
+        /// </summary>
         public int ConsequtiveData
         {
-            get { return (m_end - m_validDataStart);}
+            get { return (m_position - m_validDataStart);}
         }
 
         public byte[] Window

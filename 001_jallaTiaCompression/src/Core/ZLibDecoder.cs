@@ -110,8 +110,8 @@ namespace jallaTia.Compression.Core
 							if ((temp = m_input.ReadBits(8)) < 0)
 								return false;
 
-							// Bytes are packed lowest first into m_checksum.
-							m_checksum |= (UInt32)(temp << (8 * m_counter));
+							// The Adler-32 trailer comes most significant byte first.
+							m_checksum = (m_checksum << 8) | (UInt32)temp;
 							m_counter++;
 						}
 						return true;

@@ -25,6 +25,28 @@ namespace jallaTia.Compression.Zip
 			m_keys[2] = Core.Crc32Generator.Compute(m_keys[2], (byte)(m_keys[1] >> 24));
 		}
 
+		/// <summary>
+		/// Each byte is XORed with the key stream, and the keys are updated with the plain byte.
+		/// </summary>
+		internal static void EncryptBlock(byte[] buffer, int offset, int length)
+		{
+			for (int i = offset; i < offset + length; i++)
+			{
+				byte plain = buffer[i];
+				buffer[i] = (byte)(plain ^ EncryptDecryptByte());
+				UpdateKeys(plain);
+			}
+		}
+
+		internal static void DecryptBlock(byte[] buffer, int offset, int length)
+		{
+			for (int i = offset; i < offset + length; i++)
+			{
+				buffer[i] = (byte)(buffer[i] ^ EncryptDecryptByte());
+				UpdateKeys(buffer[i]);
+			}
+		}
+
 		internal static byte EncryptDecryptByte()
 		{
 			UInt32 keyIntVal;

@@ -6,14 +6,14 @@ namespace jallaTia.Compression.Zip
 		/// Record signatures as little-endian 32-bit values; for example 0x04034b50 is stored as
 		/// the bytes "PK\x03\x04".
 		/// </summary>
-		public const long LocalFileHeaderSignature = 0x04034b50;
-		public const long DataDescriptorSignature  = 0x08074b50;
-		public const long CentralFileHeaderSignature = 0x02014b50;
-		public const long EndOfCentralRecordSignature = 0x06054b50;
-		public const long ArchiveExtraDataSignature = 0x08064b50;
-		public const long DigitalSignatureHeaderSignature = 0x05054b50;
-		public const long Zip64EndOfCentralDirSignature = 0x06064b50;
-		public const long Zip64EndOfCentralDirLocSignature = 0x07064b50;
+		public const uint LocalFileHeaderSignature = 0x04034b50;
+		public const uint DataDescriptorSignature  = 0x08074b50;
+		public const uint CentralFileHeaderSignature = 0x02014b50;
+		public const uint EndOfCentralRecordSignature = 0x06054b50;
+		public const uint ArchiveExtraDataSignature = 0x08064b50;
+		public const uint DigitalSignatureHeaderSignature = 0x05054b50;
+		public const uint Zip64EndOfCentralDirSignature = 0x06064b50;
+		public const uint Zip64EndOfCentralDirLocSignature = 0x07064b50;
 
 		/// <summary>
 		/// Each encrypted entry starts with a 12-byte crypto header.

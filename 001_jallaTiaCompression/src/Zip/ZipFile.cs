@@ -5,8 +5,19 @@ namespace jallaTia.Compression.Zip
 {
 	public class ZipFile : ZipItem
 	{
+		internal const uint LocalFileHeaderSignature = ZipConstants.LocalFileHeaderSignature;
+		internal const uint DataDescriptorSignature = ZipConstants.DataDescriptorSignature;
+		internal const uint CentralFileHeaderSignature = ZipConstants.CentralFileHeaderSignature;
+		internal const ushort IdVersionNeededToExtract = ZipConstants.VersionMadeBy;
+		internal const ushort IdVersionNeededToExtractZip64 = 45;
+		internal const uint ZIP64_MAGICVAL = 0xFFFFFFFF;
+		internal const ushort ZIP64_MAGICVALFORDISK = 0xFFFF;
+
 		internal string m_password = "";
 		internal bool m_encryptedByMe = false;
+		// The content of an item added or replaced since the archive was loaded or saved.
+		internal Stream m_source;
+		internal bool m_ownSource;
 
 		internal ZipFile() : base()
 		{
@@ -141,8 +152,8 @@ namespace jallaTia.Compression.Zip
 		public bool ExtractTo(string targetFilename, string password)
 		{
 			bool success = false;
-			// OpenWrite does not truncate, so an existing longer file would keep its tail bytes.
-			System.IO.Stream targetStream = System.IO.File.OpenWrite(targetFilename);
+			// Create truncates, so an existing longer file keeps none of its old bytes.
+			System.IO.Stream targetStream = System.IO.File.Create(targetFilename);
 			try
 			{
 				return ((success=ExtractTo(targetStream, password)));

@@ -195,6 +195,8 @@ namespace jallaTia.Compression.Zip
 				(ushort) ((m_container is ZipDirectory || m_container.m_archiveStream.m_archive.m_compressionLevel == CompressionLevel.NoCompression) ? 
 					(int) CompressionMethod.Stored : (int) m_container.m_archiveStream.m_archive.m_compressionMethod);
 			m_compressionLevel = m_container.m_archiveStream.m_archive.m_compressionLevel;
+			// Bits 1 and 2 carry the level to WriteFileData.
+			m_generalPurposeBitFlags = (ushort) (FromCompressionLevelToNumber(m_compressionLevel) & 0x06);
 		}
 		#endregion
 
@@ -500,6 +502,8 @@ namespace jallaTia.Compression.Zip
 					zipStream.m_compressionStream = new CompressionStream(
 						baseStream, 
 						FromNumberToCompressionLevel(m_generalPurposeBitFlags), false);
+					// Set here too, so that the output of an empty file is encrypted as well.
+					zipStream.m_compressionStream.m_encryptionConfiguration = encryptionConfiguration;
 				}
 
 				long originalFileLength = fileData.Length;
@@ -653,20 +657,21 @@ namespace jallaTia.Compression.Zip
 								zipStream.m_decompressionStream.m_encryptionConfiguration.m_encryptionType = 
 									this.Encryption;
 
-								if (((ZipFile) m_container).m_encryptedByMe || 
-									(((ZipFile) m_container).m_password != null && ((ZipFile) m_container).m_password.Length > 0))
+								// A source whose password failed gives way to the next one.
+								if (passwordNotEnteredPreviously < 0x01 && (((ZipFile) m_container).m_encryptedByMe || 
+									(((ZipFile) m_container).m_password != null && ((ZipFile) m_container).m_password.Length > 0)))
 								{
 									zipStream.m_decompressionStream.m_encryptionConfiguration.m_password = 
 										((ZipFile) m_container).m_password;
 									passwordNotEnteredPreviously = 0x01;		// old password ready to use
 								}
-								else if (zipStream.m_archive.m_lastSuccesfulPassword.Length > 0)
+								else if (passwordNotEnteredPreviously < 0x02 && zipStream.m_archive.m_lastSuccesfulPassword.Length > 0)
 								{
 									zipStream.m_decompressionStream.m_encryptionConfiguration.m_password = 
 										zipStream.m_archive.m_lastSuccesfulPassword;
 									passwordNotEnteredPreviously = 0x02;		// last successful password ready to use
 								}
-								else if (zipStream.m_archive.m_password != null && zipStream.m_archive.m_password.Length > 0)
+								else if (passwordNotEnteredPreviously < 0x03 && zipStream.m_archive.m_password != null && zipStream.m_archive.m_password.Length > 0)
 								{
 									// global password is stored in the archive object, use that one
 									zipStream.m_decompressionStream.m_encryptionConfiguration.m_password = 
@@ -700,7 +705,8 @@ namespace jallaTia.Compression.Zip
 								zipStream.m_decompressionStream.BaseStream.Read(header, 0, header.Length);
 								TraditionalEncryption.DecryptBlock(header, 0, header.Length);            	
 
-								if (header[GetDecryptionHeaderLength()-1] != (byte) m_crc32)
+								// The check byte is the CRC's high byte, or the time's with a data descriptor.
+								if (header[GetDecryptionHeaderLength()-1] != (byte) ((m_generalPurposeBitFlags & 8) != 0 ? (uint) m_lastModifiedFileTime >> 8 : m_crc32 >> 24))
 								{
 									if (cancelWithoutPassword && passwordNotEnteredPreviously == 0x04)
 									{

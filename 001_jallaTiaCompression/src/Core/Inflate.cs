@@ -22,6 +22,7 @@ namespace jallaTia.Compression.Core
 		private IChecksumGenerator m_checksum;
 		private InflateState m_state;
 		private bool m_lastBlock;
+		private bool m_starved;
 		private int m_storedRemaining;
 		// Canonical decoding tables: how many codes have each length, and the symbols in code order.
 		private int[] m_literalCounts;
@@ -62,16 +63,17 @@ namespace jallaTia.Compression.Core
 		}
 
 		/// <summary>
-		/// True when no more output can be made without more input.
+		/// True when every byte made is out and the input is too short for the next step.
 		/// </summary>
 		public bool NeedsInput()
 		{
-			return m_state != InflateState.Done && m_output.Length == 0;
+			return m_state != InflateState.Done && m_output.Length == 0 && m_starved;
 		}
 
 		public void SetInput(byte[] buffer, int offset, int count)
 		{
 			m_input.AddInput(buffer, offset, count);
+			m_starved = false;
 		}
 
 		/// <summary>
@@ -96,20 +98,27 @@ namespace jallaTia.Compression.Core
 					progress = m_decoder.ReadHeader();
 					if (progress)
 						m_state = InflateState.BlockHeader;
+					m_starved = !progress;
 					return progress;
 				case InflateState.BlockHeader:
 					progress = ReadBlockHeader();
 					break;
 				case InflateState.Stored:
-					progress = m_output.FreeBytes > 0 && CopyStored();
+					if (m_output.FreeBytes == 0)
+						return false;
+					progress = CopyStored();
 					break;
 				case InflateState.Codes:
-					progress = m_output.FreeBytes >= 258 && DecodeToken();
+					// A match writes up to 258 bytes.
+					if (m_output.FreeBytes < 258)
+						return false;
+					progress = DecodeToken();
 					break;
 				case InflateState.Footer:
 					progress = m_decoder.ReadFooter();
 					if (progress)
 						m_state = InflateState.Verify;
+					m_starved = !progress;
 					return progress;
 				case InflateState.Verify:
 					// The checksum covers the bytes copied out, so every byte must be out first.
@@ -123,6 +132,7 @@ namespace jallaTia.Compression.Core
 			}
 			if (!progress)
 				m_input.Reset(mark);
+			m_starved = !progress;
 			return progress;
 		}
 

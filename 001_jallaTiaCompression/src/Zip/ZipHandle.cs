@@ -708,7 +708,7 @@ namespace jallaTia.Compression.Zip
 								// The check byte is the CRC's high byte, or the time's with a data descriptor.
 								if (header[GetDecryptionHeaderLength()-1] != (byte) ((m_generalPurposeBitFlags & 8) != 0 ? (uint) m_lastModifiedFileTime >> 8 : m_crc32 >> 24))
 								{
-									if (cancelWithoutPassword && passwordNotEnteredPreviously == 0x04)
+									if (passwordNotEnteredPreviously == 0x04)
 									{
 										throw new ZipException(
 											String.Format("'{0}': Invalid password.",

@@ -245,7 +245,14 @@ namespace jallaTia.Compression.Tests
 		}
 
 		[Fact]
-		public void AWrongPasswordEndsInAnError()
+		public async System.Threading.Tasks.Task AWrongPasswordEndsInAnError()
+		{
+			System.Threading.Tasks.Task run = System.Threading.Tasks.Task.Run(WrongPasswords);
+			Assert.Same(run, await System.Threading.Tasks.Task.WhenAny(run, System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(30))));
+			await run;
+		}
+
+		void WrongPasswords()
 		{
 			ZipArchive archive = new ZipArchive();
 			archive.Encryption = EncryptionType.StandardEncryption;

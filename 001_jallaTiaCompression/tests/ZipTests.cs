@@ -137,6 +137,11 @@ namespace jallaTia.Compression.Tests
 			archive.Load(new MemoryStream(Convert.FromBase64String(ZipWithPassword)));
 			Assert.Equal(EncryptionType.StandardEncryption, ((ZipFile)archive["-"]).Encryption);
 			Assert.Equal("secret text\n", Encoding.ASCII.GetString(((ZipFile)archive["-"]).GetContent()));
+			Assert.Equal(12, archive["-"].Size);
+			MemoryStream saved = new MemoryStream();
+			archive.Save(saved);
+			archive.Load(new MemoryStream(saved.ToArray()));
+			Assert.Equal("secret text\n", Encoding.ASCII.GetString(((ZipFile)archive["-"]).GetContent()));
 		}
 
 		[Fact]

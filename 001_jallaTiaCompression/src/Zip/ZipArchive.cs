@@ -422,7 +422,9 @@ namespace jallaTia.Compression.Zip
 			{
 				// Two memory streams match only when they share one buffer object, not when their
 				// contents are equal.
-				if(dest is System.IO.MemoryStream && (source as System.IO.MemoryStream).GetBuffer().Equals((dest as System.IO.MemoryStream).GetBuffer()))
+				// A stream made over a caller's array does not expose its buffer, and shares none.
+				ArraySegment<byte> sourceBuffer, destBuffer;
+				if(dest is System.IO.MemoryStream && (source as System.IO.MemoryStream).TryGetBuffer(out sourceBuffer) && (dest as System.IO.MemoryStream).TryGetBuffer(out destBuffer) && sourceBuffer.Array == destBuffer.Array)
 					return true;
 			}
 			else if(source is System.IO.FileStream && dest is System.IO.FileStream)

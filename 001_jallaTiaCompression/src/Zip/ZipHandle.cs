@@ -426,8 +426,9 @@ namespace jallaTia.Compression.Zip
 		{
 			bool hasZip64Values = WriteZip64ValuesToExtraField(isCentralFileHeader);
 
-			m_generalPurposeBitFlags = (ushort) (m_generalPurposeBitFlags & (m_compressionMethod != (int) CompressionMethod.Stored ? 
-				(int)(FromCompressionLevelToNumber(m_compressionLevel)) : 1));
+			// A copied entry keeps its data descriptor, which its encryption header's check byte relies on.
+			m_generalPurposeBitFlags = (ushort) (m_generalPurposeBitFlags & ((m_compressionMethod != (int) CompressionMethod.Stored ? 
+				(int)(FromCompressionLevelToNumber(m_compressionLevel)) : 1) | (int) GeneralPurposeBitFlags.HasDataDescriptor));
 
 			m_startOffset = baseStream.Position;
 
@@ -864,8 +865,10 @@ namespace jallaTia.Compression.Zip
 							throw new ZipException(string.Format("Data descriptor signature not found for item '{0}'!", m_filename));
 
 						m_crc32 = br.ReadUInt32();
-						m_compressedSize = br.ReadUInt32();
-						m_uncompressedSize = br.ReadUInt32();
+						// A Zip64 entry's descriptor holds 8-byte sizes.
+						bool zip64 = m_versionNeededToExtract >= ZipFile.IdVersionNeededToExtractZip64;
+						m_compressedSize = zip64 ? br.ReadUInt64() : br.ReadUInt32();
+						m_uncompressedSize = zip64 ? br.ReadUInt64() : br.ReadUInt32();
 					}
 
 					if ((zipStream.m_crc32.Checksum & 0xFFFFFFFF) != m_crc32 && m_crc32 > 0)

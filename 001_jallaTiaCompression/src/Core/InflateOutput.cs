@@ -61,21 +61,7 @@ namespace jallaTia.Compression.Core
 
 		public int CopyTo(byte[] buffer, int offset, int length)
 		{
-			length = Math.Min(length, m_length);
-			for (int done = 0; done < length; )
-			{
-				int start = (m_end - m_length) & Mask;
-				int chunk = Math.Min(length - done, Size - start);
-				Array.Copy(m_window, start, buffer, offset + done, chunk);
-				if (m_checksum != null)
-				{
-					m_checksum.Compute(buffer, offset + done, chunk);
-				}
-				m_length -= chunk;
-				done += chunk;
-			}
-			m_totalOutput += length;
-			return length;
+			return Copy(buffer, offset, length, true);
 		}
 
 		/// <summary>
@@ -84,15 +70,38 @@ namespace jallaTia.Compression.Core
 		/// </summary>
 		public int CopyTo(DeflateOutput output, int length, bool consume)
 		{
-			int waiting = m_length;
 			byte[] buffer = new byte[Math.Min(length, m_length)];
-			CopyTo(buffer, 0, buffer.Length);
+			Copy(buffer, 0, buffer.Length, consume);
 			output.Write(buffer);
-			if (!consume)
+			return buffer.Length;
+		}
+
+		/// <summary>
+		/// Copies the oldest waiting bytes; only consumed bytes leave the window and count into
+		/// the checksum and the total.
+		/// </summary>
+		private int Copy(byte[] buffer, int offset, int length, bool consume)
+		{
+			length = Math.Min(length, m_length);
+			int waiting = m_length;
+			for (int done = 0; done < length; )
+			{
+				int start = (m_end - waiting) & Mask;
+				int chunk = Math.Min(length - done, Size - start);
+				Array.Copy(m_window, start, buffer, offset + done, chunk);
+				if (consume && m_checksum != null)
+				{
+					m_checksum.Compute(buffer, offset + done, chunk);
+				}
+				waiting -= chunk;
+				done += chunk;
+			}
+			if (consume)
 			{
 				m_length = waiting;
+				m_totalOutput += length;
 			}
-			return buffer.Length;
+			return length;
 		}
 	}
 }

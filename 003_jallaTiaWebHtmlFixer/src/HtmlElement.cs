@@ -50,6 +50,8 @@ namespace jallaTia.Web.HtmlFixer
 		}
 		public override bool Equals(System.Object obj)
 		{
+			if (!(obj is HtmlTag))
+				return base.Equals(obj);
 			return(String.Compare(((HtmlTag)obj).TagName, m_name, true) == 0);
 		}	
 		/// <summary>

@@ -45,6 +45,22 @@ namespace jallaTia.Web.HtmlFixer.Tests
 		}
 
 		[Fact]
+		public void AnEmptyCommentIsKept()
+		{
+			Assert.Equal("<p>a<!---->b</p>", Strip("<p>a<!--->b</p>"));
+		}
+
+		[Fact]
+		public void RemovingAChildDropsItFromTheOutput()
+		{
+			HtmlStripper stripper = new HtmlStripper();
+			stripper.Load("<p><b>x</b><i>y</i></p>");
+			HtmlElementCollection children = stripper.Elements[0].Children;
+			children.Remove(children[0]);
+			Assert.Equal("<p><i>y</i></p>", stripper.Strip());
+		}
+
+		[Fact]
 		public void OnElementFoundDecidesStrip()
 		{
 			HtmlStripper stripper = new HtmlStripper();
@@ -59,6 +75,8 @@ namespace jallaTia.Web.HtmlFixer.Tests
 		[InlineData("RemoveInlineEventAttributes", "<p onclick=\"x()\">t</p>", "<p>t</p>", "<p onclick=\"x()\">t</p>")]
 		[InlineData("RemoveUnknownAttributes", "<p zork=\"1\">t</p>", "<p>t</p>", "<p zork=\"1\">t</p>")]
 		[InlineData("RemoveSubmitButtons", "<input type=\"submit\">", "<input type=\"button\" />", "<input type=\"submit\" />")]
+		[InlineData("RemoveSubmitButtons", "<INPUT TYPE=SUBMIT value=Go>", "<INPUT TYPE=\"button\" value=\"Go\" />", "<INPUT TYPE=\"SUBMIT\" value=\"Go\" />")]
+		[InlineData("RemoveStyleSheets", "<link rel=\"STYLESHEET\" href=\"s.css\"><link rel=\"icon\" href=\"i.png\">", "<link rel=\"icon\" href=\"i.png\" />", "<link rel=\"STYLESHEET\" href=\"s.css\" /><link rel=\"icon\" href=\"i.png\" />")]
 		[InlineData("RemoveInlineStyles", "<p style=\"color:blue\">t</p>", "<p style=\"color:blue\">t</p>", "<p>t</p>")]
 		[InlineData("RemoveUnknownTags", "<blink>t</blink>", "<blink>t</blink>", "t")]
 		[InlineData("RemoveNameAndIDAttributes", "<a name=\"n\" href=\"h\">t</a>", "<a href=\"h\">t</a>", "<a name=\"n\" href=\"h\">t</a>")]
@@ -121,7 +139,7 @@ namespace jallaTia.Web.HtmlFixer.Tests
 	public class HtmlParserTests
 	{
 		const string Document = "<!DOCTYPE html><?php echo 1; ?><html><script type=\"t\">a<b</script><script src=\"s\"/>" +
-			"<style media=\"m\">p{}</style><style/><![CDATA[ c ]]><p class=\"k\">x</p><!-- n --> 1 < 2 <br/></html>";
+			"<style media=\"m\">p{}</style><style/><![CDATA[ c ]]><p class=\"k\">x</p><!-- n --><!---> 1 < 2 <br/></html>";
 
 		static string[] Render(HtmlTag[] tags)
 		{

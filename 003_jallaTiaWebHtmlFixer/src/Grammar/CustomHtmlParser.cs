@@ -141,9 +141,8 @@ namespace jallaTia.Web.HtmlFixer.Grammar
                 s.Append(captures[i].Value);
             }
 
-            // This drops the last character of the joined text. With no captures the length is 0,
-            // and Remove(-1, 1) throws ArgumentOutOfRangeException.
-            s.Remove(s.Length - 1, 1);
+            if (s.Length > 0)
+                s.Remove(s.Length - 1, 1);
 
             return s.ToString();
         }

@@ -108,7 +108,8 @@ namespace jallaTia.Web.HtmlFixer.Grammar {
 			for (int i=0;i<captures.Count;i++) {
 				builder.Append(captures[i].Value);
 			}
-			builder.Remove(builder.Length-1,1);
+			if (builder.Length>0)
+				builder.Remove(builder.Length-1,1);
 			return builder.ToString();
 		}
 		#endregion

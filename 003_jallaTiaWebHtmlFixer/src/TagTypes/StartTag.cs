@@ -23,6 +23,10 @@ namespace jallaTia.Web.HtmlFixer.TagTypes {
 		public override string ToString() {
 			string returnVal = "<" + m_tagName ;
 			if(m_parameters != null) {
+				if (m_stripOptions.RemoveStyleSheets && string.Compare(m_tagName,"link",true)==0)
+					foreach(TagParameter tp in m_parameters)
+						if (string.Compare(tp.m_paramName,"rel",true)==0 && string.Compare(tp.m_paramValue,"stylesheet",true)==0)
+							return "";
 				foreach(TagParameter tp in m_parameters)
 				{
 					if (m_stripOptions.RemoveInlineStyles && string.Compare(tp.m_paramName,"style",true)==0)
@@ -31,7 +35,7 @@ namespace jallaTia.Web.HtmlFixer.TagTypes {
 						
 						
 						if (!AllowedTags.isAllowedEventAttribute(m_tagName,tp.m_paramName))	{
-							if (m_tagName=="input" && tp.m_paramName=="type" && tp.m_paramValue=="submit" && m_stripOptions.RemoveSubmitButtons)
+							if (string.Compare(m_tagName,"input",true)==0 && string.Compare(tp.m_paramName,"type",true)==0 && string.Compare(tp.m_paramValue,"submit",true)==0 && m_stripOptions.RemoveSubmitButtons)
 								tp.m_paramValue="button";
 							if ((m_stripOptions.RemoveNameAndIDAttributes) && (string.Compare(tp.m_paramName,"id",true)==0 || string.Compare(tp.m_paramName,"name",true)==0))
 								continue;

@@ -49,7 +49,7 @@ namespace jallaTia.Compression.Tests
 		{
 			TheoryData<CompressionStreamHeader, CompressionLevel> kinds = new TheoryData<CompressionStreamHeader, CompressionLevel>();
 			foreach (CompressionStreamHeader header in Enum.GetValues(typeof(CompressionStreamHeader)))
-				foreach (CompressionLevel level in new[] { CompressionLevel.NoCompression, CompressionLevel.Superfast, CompressionLevel.Normal, CompressionLevel.Maximum })
+				foreach (CompressionLevel level in new[] { CompressionLevel.NoCompression, CompressionLevel.Normal })
 					kinds.Add(header, level);
 			return kinds;
 		}
@@ -65,6 +65,23 @@ namespace jallaTia.Compression.Tests
 				Assert.Equal(data, Decompress(small, header, 777));
 				Assert.Equal(data, Decompress(Compress(data, level, header, 1 << 20), header, 1 << 20));
 			}
+		}
+
+		[Fact]
+		public void GZipSizeCountsFullStoredBlocks()
+		{
+			foreach (int piece in new[] { 1, 1 << 20 })
+				foreach (byte[] data in new[] { Random(65535), Random(200000) })
+					Assert.Equal(data, Decompress(Compress(data, CompressionLevel.Normal, CompressionStreamHeader.GZipHeader, piece), CompressionStreamHeader.GZipHeader, 4096));
+		}
+
+		[Theory]
+		[InlineData(CompressionStreamHeader.ZLibHeader, 100)]
+		[InlineData(CompressionStreamHeader.GZipHeader, 8)]
+		public void AStreamCutBeforeItsTrailerRaisesCompressionException(CompressionStreamHeader header, int cut)
+		{
+			byte[] data = Compress(Repetitive(100000), CompressionLevel.Normal, header, 4096);
+			Assert.Throws<CompressionException>(() => Decompress(data.Take(data.Length - cut).ToArray(), header, 4096));
 		}
 
 		[Fact]

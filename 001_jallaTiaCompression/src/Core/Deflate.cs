@@ -625,13 +625,14 @@ namespace jallaTia.Compression.Core
 						
 						m_storeIndex += length;
 				
-						// A full 65535-byte block is closed. Its bytes are removed from the
-						// pending count, and a new header is requested if input remains.
+						// A full 65535-byte block is closed. Its bytes move from the pending
+						// count to the overall one, and a new header is requested if input remains.
 						if(m_storeIndex >= MaxStoredBlock)
 						{
 							// store index got to maximum, reset it
 							m_storeIndex	= 0;
 							m_totalInput	-= MaxStoredBlock;
+							m_overallInputs	+= MaxStoredBlock;
 
 							if(m_totalInput > 0)
 							{
@@ -675,6 +676,7 @@ namespace jallaTia.Compression.Core
 				// store index got to maximum, reset it
 				m_storeIndex	= 0;
 				m_totalInput	-= MaxStoredBlock;
+				m_overallInputs	+= MaxStoredBlock;
 
 				if(m_totalInput > 0)
 				{

@@ -23,11 +23,6 @@ namespace jallaTia.Compression.Core
 			get { return m_totalInput; }
 		}
 
-		public int AvailableBytes
-		{
-			get { return m_end - m_position; }
-		}
-
 		public void AddInput(byte[] buffer, int offset, int count)
 		{
 			int remaining = m_end - m_position;

@@ -31,11 +31,6 @@ namespace jallaTia.Compression.Streams
 			m_deflater = new Deflate(level, header, null);
 		}
 
-		public Stream BaseStream
-		{
-			get { return m_baseStream; }
-		}
-
 		public override void Write(byte[] buffer, int offset, int count)
 		{
 			m_deflater.Feed(buffer, offset, count);

@@ -14,6 +14,7 @@ namespace jallaTia.Compression.Streams
 	{
 		private Stream m_baseStream;
 		private bool m_ownStream;
+		private CompressionStreamHeader m_header;
 		private byte[] m_buffer = new byte[4096];
 		internal Inflate m_inflater;
 		internal EncryptionConfiguration m_encryptionConfiguration;
@@ -27,6 +28,7 @@ namespace jallaTia.Compression.Streams
 		{
 			m_baseStream = baseStream;
 			m_ownStream = ownStream;
+			m_header = header;
 			m_inflater = new Inflate(header);
 		}
 
@@ -36,7 +38,8 @@ namespace jallaTia.Compression.Streams
 		}
 
 		/// <summary>
-		/// Gives 0 at the end of the data, or when the base stream ends first.
+		/// Gives 0 at the end of the data, or when a raw deflate base stream ends first; a zlib or
+		/// gzip stream that ends before its trailer throws.
 		/// </summary>
 		public override int Read(byte[] buffer, int offset, int count)
 		{
@@ -47,7 +50,11 @@ namespace jallaTia.Compression.Streams
 					return read;
 				int length = m_baseStream.Read(m_buffer, 0, m_buffer.Length);
 				if (length == 0)
+				{
+					if (m_header != CompressionStreamHeader.NoHeader)
+						throw new CompressionException("Unexpected end of stream.");
 					return 0;
+				}
 				if (m_encryptionConfiguration != null && m_encryptionConfiguration.m_encryptionType == EncryptionType.StandardEncryption)
 				{
 					TraditionalEncryption.DecryptBlock(m_buffer, 0, length);

@@ -121,6 +121,8 @@ namespace jallaTia.Compression.Tests
 
 		// Made by `zip -fz` (Zip64 fields) and by `printf 'secret text\n' | zip -P pw` (a data descriptor).
 		const string Zip64 = "UEsDBC0AAAAIACe7jV156hTr//////////8FADAAei50eHRVVAkAA1kpH2tZKR9rdXgLAAEEAAAAAAQAAAAAAQAQABYAAAAAAAAAEAAAAAAAAACryiwwM1FISSxJVKiCM7kAUEsBAh4DLQAAAAgAJ7uNXXnqFOsQAAAA/////wUAJAAAAAAAAQAAAKSBAAAAAHoudHh0VVQFAANZKR9rdXgLAAEEAAAAAAQAAAAAAQAIABYAAAAAAAAAUEsGBiwAAAAAAAAAHgMtAAAAAAAAAAAAAQAAAAAAAAABAAAAAAAAAFcAAAAAAAAAYwAAAAAAAABQSwYHAAAAALoAAAAAAAAAAQAAAFBLBQYAAAAAAQABAFcAAAD/////AAA=";
+		// zip -rX - d | cat: d/, d/b.txt and d/a.txt, the files' sizes left to data descriptors; the central directory cut off.
+		const string PipedWithoutCentralDirectory = "UEsDBAoAAAAAANIBjl0AAAAAAAAAAAAAAAACAAAAZC9QSwMEFAAIAAgA0gGOXQAAAAAAAAAABQAAAAcAAABkL2IudHh0S0otSeQCAFBLBwh1p+PmBwAAAAUAAABQSwMEFAAIAAgA0gGOXQAAAAAAAAAALAEAAAcAAABkL2EudHh0S8wpyEjkShwliSABUEsHCJmVg7EMAAAALAEAAA==";
 		const string ZipWithPassword = "UEsDBC0ACQAAACe7jV3aiUmb//////////8BABQALQEAEAAMAAAAAAAAABgAAAAAAAAANFk1EBfuaG/sd0wCeU7hwKH468QNNAUbUEsHCNqJSZsYAAAAAAAAAAwAAAAAAAAAUEsBAh4DLQAJAAAAJ7uNXdqJSZsYAAAADAAAAAEAAAAAAAAAAQAAAIARAAAAAC1QSwYGLAAAAAAAAAAeAy0AAAAAAAAAAAABAAAAAAAAAAEAAAAAAAAALwAAAAAAAABjAAAAAAAAAFBLBgcAAAAAkgAAAAAAAAABAAAAUEsFBgAAAAABAAEALwAAAGMAAAAAAA==";
 
 		[Fact]
@@ -187,6 +189,34 @@ namespace jallaTia.Compression.Tests
 			archive.Load(new MemoryStream(bytes));
 			ZipException crc = Assert.Throws<ZipException>(() => ((ZipFile)((ZipDirectory)archive["../"])["evil.txt"]).GetContent());
 			Assert.Contains("CRC", crc.Message);
+		}
+
+		[Fact]
+		public void NonAsciiNamesAndCommentsAreCountedInBytes()
+		{
+			ZipArchive archive = new ZipArchive();
+			archive.AddFile(new MemoryStream(new byte[] { 65, 66 }), "\u00e9.txt");
+			archive.AddFile(new MemoryStream(Text), "\u65e5\u672c.txt").Comment = "\u00e7a va";
+			archive.AddFile(new MemoryStream(new byte[] { 67 }), "b.txt");
+			File.WriteAllBytes(PathOf("names.zip"), archive.GetOutputBytes());
+			Assert.Equal(Text, ReadWithZlib(PathOf("names.zip"))["\u65e5\u672c.txt"]);
+			ZipArchive loaded = Loaded(PathOf("names.zip"));
+			Assert.Equal(new byte[] { 65, 66 }, ((ZipFile)loaded["\u00e9.txt"]).GetContent());
+			Assert.Equal("\u00e7a va", loaded["\u65e5\u672c.txt"].Comment);
+		}
+
+		[Fact]
+		public void DataThatEndsBeforeItsDeflateStreamIsAnError()
+		{
+			ZipArchive archive = new ZipArchive();
+			archive.AddFile(new MemoryStream(Text), "docs/text.txt");
+			archive.AddFile(new MemoryStream(new byte[600]), "second.txt");
+			byte[] bytes = archive.GetOutputBytes();
+			bytes[30 + BitConverter.ToUInt16(bytes, 26) + BitConverter.ToUInt16(bytes, 28) + BitConverter.ToInt32(bytes, 18) - 1] ^= 1;
+			archive = new ZipArchive();
+			archive.Load(new MemoryStream(bytes));
+			ZipException error = Assert.Throws<ZipException>(() => ((ZipFile)((ZipDirectory)archive["docs/"])["text.txt"]).GetContent());
+			Assert.Contains("docs/text.txt", error.Message);
 		}
 
 		[Fact]
@@ -318,8 +348,22 @@ namespace jallaTia.Compression.Tests
 			Assert.Equal(Noise, ((ZipFile)loaded["noise.bin"]).GetContent());
 			Assert.Equal(StreamTests.Random(100000, 7), ((ZipFile)loaded["more.bin"]).GetContent());
 			Assert.Throws<ZipException>(() => loaded["more.bin"].Remove());
+			Assert.Throws<ZipException>(() => loaded.Remove("more.bin"));
 			Assert.Throws<ZipException>(() => loaded.Save(new MemoryStream()));
 			Assert.Throws<ZipException>(() => loaded.AddFile(new MemoryStream(), "x"));
+		}
+
+		[Fact]
+		public void ALocalHeaderThatDoesNotFitStartsTheNextPart()
+		{
+			ZipArchive archive = new ZipArchive();
+			archive.AddFile(new MemoryStream(StreamTests.Random(65470)), "a.bin");
+			archive.AddFile(new MemoryStream(StreamTests.Random(1000)), "b.bin");
+			archive.Split(PathOf("split.zip"), 65536);
+			Assert.Equal(0x04034b50u, BitConverter.ToUInt32(File.ReadAllBytes(PathOf("split.zip")), 0));
+			ZipArchive loaded = new ZipArchive();
+			loaded.Load(PathOf("split.zip"));
+			Assert.Equal(StreamTests.Random(1000), ((ZipFile)loaded["b.bin"]).GetContent());
 		}
 
 		[Fact]
@@ -336,6 +380,20 @@ namespace jallaTia.Compression.Tests
 			loaded.OnDiskRequired += (s, e) => { if (e.DiskNumber == 1) e.FileName = PathOf("moved.part"); };
 			loaded.Load(PathOf("split.zip"));
 			Assert.Equal(Noise, ((ZipFile)loaded["noise.bin"]).GetContent());
+		}
+
+		[Fact]
+		public void RecoverFindsTheSizesThatADataDescriptorHolds()
+		{
+			ZipArchive archive = new ZipArchive();
+			List<string> errors = new List<string>();
+			archive.OnError += (s, e) => errors.Add(e.Message);
+			archive.Recover(new MemoryStream(Convert.FromBase64String(PipedWithoutCentralDirectory)));
+			Assert.Empty(errors);
+			archive.Save(PathOf("recovered.zip"));
+			Dictionary<string, byte[]> entries = ReadWithZlib(PathOf("recovered.zip"));
+			Assert.Equal("beta\n", Encoding.ASCII.GetString(entries["d/b.txt"]));
+			Assert.Equal(string.Concat(Enumerable.Repeat("alpha\n", 50)), Encoding.ASCII.GetString(entries["d/a.txt"]));
 		}
 
 		[Fact]

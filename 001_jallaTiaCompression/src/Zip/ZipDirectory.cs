@@ -54,6 +54,8 @@ namespace jallaTia.Compression.Zip
 
 		public void Remove(string name)
 		{
+			if (m_archiveStream.m_archive.m_spanned)
+				throw new ZipException("You can't add to or remove from a spanned zip archive.");
 			int index = IndexOf(name);
 			if (index >= 0)
 				m_items.RemoveAt(index);

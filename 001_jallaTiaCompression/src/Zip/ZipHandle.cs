@@ -143,14 +143,14 @@ namespace jallaTia.Compression.Zip
 		internal int LocalFileHeaderSize
 		{
 			get { return (int) 
-				(30 + m_filename.Length + m_extraFields.Length);
+				(30 + OEMEncoding.sm_currentOemEncoding.GetByteCount(m_filename) + m_extraFields.Length);
 			}
 		}
 
 		internal int CentralFileHeaderSize
 		{
 			get { return (int)
-				(46 + m_filename.Length + m_extraFields.Length + m_comment.Length);
+				(46 + OEMEncoding.sm_currentOemEncoding.GetByteCount(m_filename) + m_extraFields.Length + OEMEncoding.sm_currentOemEncoding.GetByteCount(m_comment));
 			}
 		}
 
@@ -455,11 +455,11 @@ namespace jallaTia.Compression.Zip
 				bw.Write((UInt32) ( m_compressedSize > ZipFile.ZIP64_MAGICVAL - 1 ? ZipFile.ZIP64_MAGICVAL : m_compressedSize ));
 				bw.Write((UInt32) ( m_uncompressedSize > ZipFile.ZIP64_MAGICVAL - 1 ? ZipFile.ZIP64_MAGICVAL : m_uncompressedSize ));
 			}
-			bw.Write((ushort)m_filename.Length);
+			bw.Write((ushort)OEMEncoding.sm_currentOemEncoding.GetByteCount(m_filename));
 			bw.Write((ushort)m_extraFields.Length);
 			if (isCentralFileHeader)
 			{
-				bw.Write((ushort)m_comment.Length);
+				bw.Write((ushort)OEMEncoding.sm_currentOemEncoding.GetByteCount(m_comment));
 				bw.Write(m_physicalDiskNumberStart > ZipFile.ZIP64_MAGICVALFORDISK - 1 ? ZipFile.ZIP64_MAGICVALFORDISK : (UInt16) m_physicalDiskNumberStart );
 				bw.Write(m_internalFileAttributes);
 				bw.Write(m_externalFileAttributes);
@@ -832,6 +832,8 @@ namespace jallaTia.Compression.Zip
 									zipStream.m_decompressionStream.m_inflater.NeedsInput() &&
 									zipStream.m_decompressionStream.BaseStream.Position >= zipStream.m_decompressionStream.BaseStream.Length)
 								{
+									if (!zipStream.m_archive.m_spanned)
+										throw new ZipException(string.Format("Item '{0}': the data ends before its deflate stream does.", m_filename));
 									return ItemReadingResult.DiskRequired;
 								}
 							}

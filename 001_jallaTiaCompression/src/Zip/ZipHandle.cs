@@ -455,22 +455,24 @@ namespace jallaTia.Compression.Zip
 				bw.Write((UInt32) ( m_compressedSize > ZipFile.ZIP64_MAGICVAL - 1 ? ZipFile.ZIP64_MAGICVAL : m_compressedSize ));
 				bw.Write((UInt32) ( m_uncompressedSize > ZipFile.ZIP64_MAGICVAL - 1 ? ZipFile.ZIP64_MAGICVAL : m_uncompressedSize ));
 			}
-			bw.Write((ushort)OEMEncoding.sm_currentOemEncoding.GetByteCount(m_filename));
+			byte[] filename = OEMEncoding.sm_currentOemEncoding.GetBytes(m_filename);
+			byte[] comment = OEMEncoding.sm_currentOemEncoding.GetBytes(m_comment);
+			bw.Write((ushort)filename.Length);
 			bw.Write((ushort)m_extraFields.Length);
 			if (isCentralFileHeader)
 			{
-				bw.Write((ushort)OEMEncoding.sm_currentOemEncoding.GetByteCount(m_comment));
+				bw.Write((ushort)comment.Length);
 				bw.Write(m_physicalDiskNumberStart > ZipFile.ZIP64_MAGICVALFORDISK - 1 ? ZipFile.ZIP64_MAGICVALFORDISK : (UInt16) m_physicalDiskNumberStart );
 				bw.Write(m_internalFileAttributes);
 				bw.Write(m_externalFileAttributes);
 				bw.Write(m_physicalRelativeOffset > ZipFile.ZIP64_MAGICVAL - 1 ? ZipFile.ZIP64_MAGICVAL : (UInt32) m_physicalRelativeOffset);
 			}
 			
-			bw.Write(OEMEncoding.sm_currentOemEncoding.GetBytes(m_filename));
+			bw.Write(filename);
 			bw.Write(m_extraFields);
 			if (isCentralFileHeader)
 			{
-				bw.Write(OEMEncoding.sm_currentOemEncoding.GetBytes(m_comment));
+				bw.Write(comment);
 			}
 		}
 

@@ -411,6 +411,8 @@ namespace jallaTia.devCC.Runtime
 						return CreateSymbol( dfa.AbsoluteActions[ 0 ], dfa.AbsoluteActions, GetLexeme( start ) );
 					}
 
+					// No character was read past the top state, so it is dropped without a Rewind.
+					dfaStack.Pop();
 					while( dfaStack.Count > 0 )
 					{
 						Rewind();

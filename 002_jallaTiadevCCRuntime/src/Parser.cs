@@ -71,8 +71,8 @@ namespace jallaTia.devCC.Runtime
 		}
         /// <summary>
         /// Keeps only the newest entries, up to and including the depth-th Conflict entry from the
-        /// top, and drops everything older. If fewer than depth Conflict entries exist, the whole
-        /// stack is emptied, so backtracking can never reach further than depth choice points.
+        /// top, and drops everything older. With fewer than depth Conflict entries all are kept, so
+        /// backtracking can never reach further than depth choice points.
         /// </summary>
         internal void ClearConflictStack( int depth )
         {
@@ -93,14 +93,11 @@ namespace jallaTia.devCC.Runtime
             }
 			
             m_conflictStack.Clear();
-            if( counter == depth )
+            // tmp holds the entries newest first, so popping it pushes them back in their
+            // original order.
+            while( tmp.Count > 0 )
             {
-                // tmp holds the entries newest first, so popping it pushes them back in their
-                // original order.
-                while( tmp.Count > 0 )
-                {
-                    m_conflictStack.Push( tmp.Pop() );
-                }
+                m_conflictStack.Push( tmp.Pop() );
             }
         }
 

@@ -53,6 +53,7 @@ namespace jallaTia.devCC.Runtime.Tests
 		public void DfaRulesLongestBackOffShortestCharsetDefaultAndError()
 		{
 			Assert.Equal( "10:a", First( "abx" ) );		// backs off to the last accepting state
+			Assert.Equal( "10:a", First( "ab" ) );		// and so at the end of the input
 			Assert.Equal( "14:<", First( "<<" ) );		// a shortest action returns at once
 			Assert.Equal( "12:y", First( "y" ) );		// charset edge
 			Assert.Equal( "13:a%", First( "a%" ) );		// default edge
@@ -145,6 +146,8 @@ namespace jallaTia.devCC.Runtime.Tests
 			// On "i": shift 9 (expects "i" "i") first, then shift 2 (expects "x").
 			Assert.Equal( 2, ParseChoice( "ix", new[]{ 9, 2 } ).Value );
 			Assert.Equal( 3, ParseChoice( "iii", new[]{ 9, 2 } ).Value );
+			// Both actions on "i" fail, and the earlier choice of "if" is still there to try.
+			Assert.Equal( 1, ParseChoice( "ifx", new[]{ 9, 2 } ).Value );
 		}
 	}
 

@@ -53,7 +53,7 @@ namespace jallaTia.devCC.Runtime.ParserHelpers
 
 		public override string ToString()
 		{
-			return string.Format( @"Conflict {0} action:{1} symbol:{2} remaning-action:{0}", m_helperType, m_action, m_symbol, m_remainingActions );
+			return string.Format( @"Conflict {0} action:{1} symbol:{2} remaning-action:{3}", m_helperType, m_action, m_symbol, m_remainingActions == null ? null : string.Join( ",", m_remainingActions ) );
 		}
 	}
 }

@@ -16,6 +16,13 @@ namespace jallaTia.Web.HtmlFixer
 		#endregion
 
 		#region private methods
+		// The type initializer runs once, and other threads wait for it, so no caller sees the
+		// tables half filled.
+		static AllowedTags()
+		{
+			Initialize();
+		}
+
 		private class ElementInfo
 		{
 			// <member name="m_allowedAttributes">Attributes allowed for this tag</member>
@@ -42,7 +49,7 @@ namespace jallaTia.Web.HtmlFixer
 				AddTag("?xml", new string[] { "version" } );
 
 				AddTag("a", new string[] {"charset", "coords", "href", "hreflang", "name", "rel", "rev", "shape", "tabindex", "target", "type"}, true, new string[] {"onfocus", "onblur"});
-				AddTag("area", new string[] {"alt", "coords", "href", "noref", "shape", "target"}, true, new string[] {"onfocus", "onblur"});
+				AddTag("area", new string[] {"alt", "coords", "href", "nohref", "shape", "target"}, true, new string[] {"onfocus", "onblur"});
 				AddTag("base", new string[] {"href", "target" });
 				AddTag("basefont", new string[] {"color", "face", "size"});
 
@@ -53,7 +60,7 @@ namespace jallaTia.Web.HtmlFixer
 				AddTag("button", new string[] {"disabled", "name", "type", "value"}, true, new string[] {"onfocus", "onblur"} );
 
 				AddTag("caption", new string[] {"align"}, true);
-				AddTag("col", new string[] {"align", "char", "charof", "span", "valign", "width"}, true);
+				AddTag("col", new string[] {"align", "char", "charoff", "span", "valign", "width"}, true);
 				AddTag("colgroup", new string[] {"align", "char", "charoff", "span", "valign", "width"}, true);
 
 				AddTag("dd", null, true);
@@ -68,7 +75,7 @@ namespace jallaTia.Web.HtmlFixer
 				AddTag("font", new string[] {"color", "face", "size"});
 				AddTag("form", new string[] {"action", "accept", "accept-charset", "enctype", "method", "name", "target" }, true, new string[] {"onsubmit", "onreset"});
 				AddTag("frame", new string[] {"frameborder", "longdesc", "marginheight", "marginwidth", "name", "noresize", "scrolling", "src"});
-				AddTag("freameset", new string[] {"cols", "rows"});
+				AddTag("frameset", new string[] {"cols", "rows"});
 				AddTag("h1", new string[] {"align"}, true);
 				AddTag("h2", new string[] {"align"}, true);
 				AddTag("h3", new string[] {"align"}, true);
@@ -112,7 +119,7 @@ namespace jallaTia.Web.HtmlFixer
 				AddTag("map", new string[] {"name", "id"}, true, new string[] {"onfocus", "onblur", "tabindex", "accesskey"});
 				AddTag("menu", new string[] {"compact"}, true, new string[] {"onfocus", "onblur"});
 				AddTag("meta", new string[] {"content", "http-equiv", "name", "scheme"});
-				AddTag("noframe");
+				AddTag("noframes");
 				AddTag("noscript");
 				AddTag("object", new string[] {"align", "archive", "border", "classid", "codebase", "codetype", "data", "declare", "height", "hspace", 
 												 "name", "standby", "type", "usemap", "vspace", "width"}, true, new string[] {"accesskey", "tabindex"});

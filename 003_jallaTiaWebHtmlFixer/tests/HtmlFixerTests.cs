@@ -181,6 +181,8 @@ namespace jallaTia.Web.HtmlFixer.Tests
 			options.AllowPosition = true;
 			options.AllowBox = false;
 			Assert.Equal("color:red;position:absolute", StyleSheets.StyleSheets.ProcessStyleSheetInline(inline, options));
+			Assert.Equal("color:red", StyleSheets.StyleSheets.ProcessStyleSheetInline("MARGIN-top: 1px; border-left-width: 0; color: red", options));
+			Assert.Equal("margin-top:1px", StyleSheets.StyleSheets.ProcessStyleSheetInline("Position: fixed; margin-top: 1px"));
 			Assert.Equal("p {color:red}a[title=\"{x}\"] {margin:1}",
 				StyleSheets.StyleSheets.ProcessStyleSheet("p { color: red; position: fixed }a[title=\"{x}\"] { margin: 1 }"));
 		}
@@ -227,6 +229,17 @@ namespace jallaTia.Web.HtmlFixer.Tests
 				Assert.True(schema.IsAllowedElementGroup("p", "inline"));
 				Assert.False(schema.IsAllowedElementGroup("ul", "inline"));
 				Assert.Equal(AttributeUse.Required, schema.AttributeSets["core"].Attributes["id"].Use);
+				// Each collection is its own enumerator of its values too.
+				System.Collections.IEnumerator[] collections = { schema.ElementGroups, schema.Elements, schema.AttributeSets, schema.AttributeSets["core"].Attributes };
+				Assert.Equal(new[] { 2, 4, 1, 1 }, collections.Select(values =>
+				{
+					int count = 0;
+					for (; values.MoveNext(); count++)
+						Assert.NotNull(values.Current);
+					values.Reset();
+					Assert.True(values.MoveNext());
+					return count;
+				}));
 			}
 			File.Delete(path);
 		}

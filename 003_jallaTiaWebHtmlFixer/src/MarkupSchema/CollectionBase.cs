@@ -46,6 +46,8 @@ namespace jallaTia.Web.HtmlFixer.MarkupSchema
         }
 
         #region  IEnumerable Member
+        private IEnumerator m_enumerator;
+
         /// <summary>
         /// Hides DictionaryBase.GetEnumerator so that foreach yields the stored values rather than
         /// DictionaryEntry pairs. Order follows the hashtable, not insertion.
@@ -57,14 +59,14 @@ namespace jallaTia.Web.HtmlFixer.MarkupSchema
 
         public void Reset()
         {
-            Reset();
+            m_enumerator = InnerHashtable.GetEnumerator();
         }
 
-        public object Current => ((DictionaryEntry) Current).Value;
+        public object Current => ((DictionaryEntry) m_enumerator.Current).Value;
 
         public bool MoveNext()
         {
-            return MoveNext();
+            return (m_enumerator ??= InnerHashtable.GetEnumerator()).MoveNext();
         }
         #endregion
     }
@@ -108,6 +110,8 @@ namespace jallaTia.Web.HtmlFixer.MarkupSchema
         }
 
         #region  IEnumerable Member
+        private IEnumerator m_enumerator;
+
         /// <summary>
         /// A foreach over this collection yields Element values directly. If the collection is used
         /// as an IDictionary, the base enumerator is called and yields DictionaryEntry.
@@ -119,14 +123,14 @@ namespace jallaTia.Web.HtmlFixer.MarkupSchema
 
         public void Reset()
         {
-            Reset();
+            m_enumerator = InnerHashtable.GetEnumerator();
         }
 
-        public object Current => ((DictionaryEntry) Current).Value;
+        public object Current => ((DictionaryEntry) m_enumerator.Current).Value;
 
         public bool MoveNext()
         {
-            return MoveNext();
+            return (m_enumerator ??= InnerHashtable.GetEnumerator()).MoveNext();
         }
         #endregion
     }
@@ -166,6 +170,8 @@ namespace jallaTia.Web.HtmlFixer.MarkupSchema
         }
 
         #region  IEnumerable Member
+        private IEnumerator m_enumerator;
+
         public new IEnumerator GetEnumerator()
         {
             return InnerHashtable.Values.GetEnumerator();
@@ -173,14 +179,14 @@ namespace jallaTia.Web.HtmlFixer.MarkupSchema
 
         public void Reset()
         {
-            Reset();
+            m_enumerator = InnerHashtable.GetEnumerator();
         }
 
-        public object Current => ((DictionaryEntry) Current).Value;
+        public object Current => ((DictionaryEntry) m_enumerator.Current).Value;
 
         public bool MoveNext()
         {
-            return MoveNext();
+            return (m_enumerator ??= InnerHashtable.GetEnumerator()).MoveNext();
         }
         #endregion
     }
@@ -223,6 +229,8 @@ namespace jallaTia.Web.HtmlFixer.MarkupSchema
 
 
         #region  IEnumerable Member
+        private IEnumerator m_enumerator;
+
         public new IEnumerator GetEnumerator()
         {
             // Values are Attribute objects; enumeration order is not defined.
@@ -231,14 +239,14 @@ namespace jallaTia.Web.HtmlFixer.MarkupSchema
 
         public void Reset()
         {
-            Reset();
+            m_enumerator = InnerHashtable.GetEnumerator();
         }
 
-        public object Current => ((DictionaryEntry) Current).Value;
+        public object Current => ((DictionaryEntry) m_enumerator.Current).Value;
 
         public bool MoveNext()
         {
-            return MoveNext();
+            return (m_enumerator ??= InnerHashtable.GetEnumerator()).MoveNext();
         }
         #endregion
     }

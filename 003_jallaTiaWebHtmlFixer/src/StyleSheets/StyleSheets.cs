@@ -31,7 +31,8 @@ namespace jallaTia.Web.HtmlFixer.StyleSheets {
 				if(attValue.Length>=2) {
 					string attr=attValue[0].Trim();
 					string val=attValue[1].Trim();
-					switch(attr) {
+					// Longhands such as margin-top fall under their shorthand's name.
+					switch(attr.ToLowerInvariant().Split('-')[0]) {
 						case "position":
 							if (!processOptions.AllowPosition) continue;
 							break;

@@ -26,6 +26,8 @@ namespace jallaTia.Web.HtmlFixer.TagTypes {
 		/// <param name="obj">The tag</param>
 		/// <returns>True if it is equal</returns>
 		public override bool Equals(object obj) {
+			if (!(obj is HtmlElement))
+				return base.Equals(obj);
 			bool isEqual = String.Compare(((HtmlElement)obj).Name,m_tagName,true) == 0;
 			return isEqual;
 		}

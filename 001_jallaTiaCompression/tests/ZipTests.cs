@@ -87,6 +87,12 @@ namespace jallaTia.Compression.Tests
 			Assert.Equal(File.GetLastWriteTime(PathOf("in/b.txt")).ToString("yyyyMMddHHmm"), loaded["b.txt"].LastModified.ToString("yyyyMMddHHmm"));
 			Assert.Equal(Text, text.GetContent());
 			Assert.True(new ZipArchive().IsEmpty);
+
+			// A zero time and date in the central header roll back from 1980-01-01.
+			byte[] bytes = File.ReadAllBytes(PathOf("a.zip"));
+			Array.Clear(bytes, Encoding.Latin1.GetString(bytes).LastIndexOf("noise.bin") - 46 + 12, 4);
+			loaded.Load(new MemoryStream(bytes));
+			Assert.Equal(new DateTime(1979, 11, 30), loaded["noise.bin"].LastModified);
 		}
 
 		[Theory]
@@ -168,6 +174,20 @@ namespace jallaTia.Compression.Tests
 			File.WriteAllBytes(single, new byte[Text.Length + 1000]);
 			Assert.True(text.ExtractTo(single));
 			Assert.Equal(Text, File.ReadAllBytes(single));
+
+			// A source that hands out its data in small reads.
+			archive.AddFile(new Trickle(Noise), "trickle.bin");
+			Assert.Equal(Noise, ((ZipFile)archive["trickle.bin"]).GetContent());
+		}
+
+		sealed class Trickle : MemoryStream
+		{
+			public Trickle(byte[] data) : base(data) { }
+
+			public override int Read(byte[] buffer, int offset, int count)
+			{
+				return base.Read(buffer, offset, Math.Min(count, 100));
+			}
 		}
 
 		[Fact]
@@ -266,7 +286,9 @@ namespace jallaTia.Compression.Tests
 			// The password that worked last is used next.
 			Assert.Equal(new byte[0], ((ZipFile)archive["nothing.txt"]).GetContent());
 
+			// With no password to try, the read is cancelled and GetContent says so.
 			archive = Loaded(path);
+			Assert.Throws<ZipException>(() => ((ZipFile)archive["secret.txt"]).GetContent());
 			archive.Password = "right";
 			Assert.Equal(Text, ((ZipFile)archive["secret.txt"]).GetContent());
 
@@ -302,6 +324,22 @@ namespace jallaTia.Compression.Tests
 
 			archive.OnPasswordRequired += (s, e) => { e.Password = "still wrong"; e.Cancel = false; };
 			Assert.Throws<ZipException>(() => ((ZipFile)archive["noise.bin"]).ExtractTo(PathOf("x"), true, true, ""));
+		}
+
+		[Fact]
+		public void ArchivesEncryptedAndReadOnTwoThreadsAtOnceComeBackWhole()
+		{
+			System.Threading.Barrier start = new System.Threading.Barrier(2);
+			System.Threading.Tasks.Task.WaitAll(Enumerable.Range(0, 2).Select(i => System.Threading.Tasks.Task.Run(() =>
+			{
+				start.SignalAndWait();
+				ZipArchive archive = new ZipArchive();
+				archive.Encryption = EncryptionType.StandardEncryption;
+				archive.Password = "p" + i;
+				archive.AddFile(new MemoryStream(Noise), "noise.bin");
+				archive.Load(new MemoryStream(archive.GetOutputBytes()));
+				Assert.Equal(Noise, ((ZipFile)archive["noise.bin"]).GetContent());
+			})).ToArray());
 		}
 
 		[Fact]
@@ -416,6 +454,9 @@ namespace jallaTia.Compression.Tests
 			Dictionary<string, byte[]> entries = ReadWithZlib(PathOf("recovered.zip"));
 			Assert.Equal(new[] { "empty.txt", "noise.bin" }, entries.Keys.OrderBy(k => k));
 			Assert.Equal(Noise, entries["noise.bin"]);
+			// The recovered archive still holds its file, saves back into it and reads from it.
+			archive.Save();
+			Assert.Equal(Noise, ((ZipFile)archive["noise.bin"]).GetContent());
 		}
 	}
 }

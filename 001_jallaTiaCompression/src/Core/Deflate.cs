@@ -434,8 +434,8 @@ namespace jallaTia.Compression.Core
 						m_checksumGenerator.Compute(m_zlibDictionary, 0, m_zlibDictionary.Length);
 						int alder32Checksum = (int)m_checksumGenerator.Checksum;
 						// Write higher 2 bytes first
-						m_output.Write((int)(short)(alder32Checksum >> 16), true);
-						m_output.Write((int)(short)(alder32Checksum & 0xffff), true);
+						m_output.Write((ushort)(alder32Checksum >> 16), true);
+						m_output.Write((ushort)(alder32Checksum & 0xffff), true);
 						m_checksumGenerator.Reset();
 					}
 				}

@@ -56,7 +56,8 @@ namespace jallaTia.Compression.Utils
 		}
 
 		/// <summary>
-		/// Copies length bytes from the current positions in 4096-byte chunks.
+		/// Copies length bytes from the current positions in 4096-byte chunks, reading each chunk
+		/// whole however the source hands it out.
 		/// </summary>
 		public static void CopyStream(Stream sourceStream, Stream targetStream, long length)
 		{
@@ -72,7 +73,7 @@ namespace jallaTia.Compression.Utils
 				
 				position += bytesRead;
 				
-				sourceStream.Read(buffer, 0, bytesRead);
+				sourceStream.ReadExactly(buffer, 0, bytesRead);
 				targetStream.Write(buffer, 0, bytesRead);
 			}
 		}

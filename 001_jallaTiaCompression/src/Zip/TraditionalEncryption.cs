@@ -4,6 +4,9 @@ namespace jallaTia.Compression.Zip
 {
 	internal class TraditionalEncryption
 	{
+		// Each thread keeps its own keys, so archives encrypted or decrypted at once on different
+		// threads do not share them.
+		[ThreadStatic]
 		internal static uint[] m_keys;
 
 		internal static void ResetPassword(string password)

@@ -574,10 +574,12 @@ namespace jallaTia.Compression.Zip
                 fileStream = File.Open(path, FileMode.OpenOrCreate, FileAccess.ReadWrite);
                 Recover(fileStream);
             }
-            finally
+            catch
             {
+                // On success the archive owns the stream, so it is closed only on failure.
                 if (fileStream != null)
                     fileStream.Close();
+                throw;
             }
         }
 

@@ -59,7 +59,9 @@ namespace jallaTia.Compression.Zip
 		public byte[] GetContent()
 		{
 			MemoryStream ms = new MemoryStream();
-			ExtractTo(ms);
+			// A read that was cancelled, for want of a right password, has no content to give.
+			if(!ExtractTo(ms))
+				throw new ZipException(string.Format("Item '{0}' was not read.", this.FullName));
 			// ToArray still works on a closed MemoryStream, so closing it first is allowed.
 			ms.Close();
 			return ms.ToArray();

@@ -167,9 +167,10 @@ namespace jallaTia.Compression.Zip
 				ushort month = (ushort) ((m_lastModifiedFileDate >> 5) & 0x0F);
 				ushort year = (ushort) (((m_lastModifiedFileDate >> 9) & 0x7F) + 1980);
 				
-				return new DateTime(
-					year, month, day, 
-					hours, minutes, seconds);
+				// Fields out of range, such as a zero date or 62 seconds, roll over instead of
+				// throwing.
+				return new DateTime(year, 1, 1).AddMonths(month - 1).AddDays(day - 1)
+					.AddHours(hours).AddMinutes(minutes).AddSeconds(seconds);
 			}
 			set
 			{
@@ -273,7 +274,7 @@ namespace jallaTia.Compression.Zip
 
 				try
 				{
-					while (br.PeekChar() > -1)
+					while (ms.Position < ms.Length)
 					{
 						ushort tag = br.ReadUInt16();
 						ushort dataSize = br.ReadUInt16();
@@ -381,7 +382,7 @@ namespace jallaTia.Compression.Zip
 				ms1 = new MemoryStream(m_extraFields);
 				br1 = new BinaryReader(ms1);
 
-				while (br1.PeekChar() > -1)
+				while (ms1.Position < ms1.Length)
 				{
 					ushort tag = br1.ReadUInt16();
 					ushort dataSize = br1.ReadUInt16();
@@ -552,6 +553,10 @@ namespace jallaTia.Compression.Zip
 								Array.Copy(buffer, 0, encryptedBuffer, 0, bytesRead);
 								TraditionalEncryption.EncryptBlock(encryptedBuffer, 0, bytesRead);
 								baseStream.Write(encryptedBuffer, 0, bytesRead);
+							}
+							else
+							{
+								throw new ZipException("Only StandardEncryption is supported at this time.");
 							}
 						}
 						else

@@ -186,7 +186,7 @@ namespace jallaTia.Compression.Tests
 
 			public override int Read(byte[] buffer, int offset, int count)
 			{
-				return base.Read(buffer, offset, Math.Min(count, 100));
+				return base.Read(buffer, offset, Math.Min(count, 7));
 			}
 		}
 
@@ -286,8 +286,10 @@ namespace jallaTia.Compression.Tests
 			// The password that worked last is used next.
 			Assert.Equal(new byte[0], ((ZipFile)archive["nothing.txt"]).GetContent());
 
-			// With no password to try, the read is cancelled and GetContent says so.
-			archive = Loaded(path);
+			// With no password to try, the read is cancelled and GetContent says so. The archive
+			// password then works, read in small pieces too.
+			archive = new ZipArchive();
+			archive.Load(new Trickle(File.ReadAllBytes(path)));
 			Assert.Throws<ZipException>(() => ((ZipFile)archive["secret.txt"]).GetContent());
 			archive.Password = "right";
 			Assert.Equal(Text, ((ZipFile)archive["secret.txt"]).GetContent());

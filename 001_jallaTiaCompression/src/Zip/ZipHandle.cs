@@ -710,7 +710,7 @@ namespace jallaTia.Compression.Zip
 								TraditionalEncryption.ResetPassword(zipStream.m_decompressionStream.m_encryptionConfiguration.m_password);
 
 								byte [] header = new byte[GetDecryptionHeaderLength()];
-								zipStream.m_decompressionStream.BaseStream.Read(header, 0, header.Length);
+								zipStream.m_decompressionStream.BaseStream.ReadExactly(header, 0, header.Length);
 								TraditionalEncryption.DecryptBlock(header, 0, header.Length);            	
 
 								// The check byte is the CRC's high byte, or the time's with a data descriptor.

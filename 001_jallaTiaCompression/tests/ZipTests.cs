@@ -294,7 +294,7 @@ namespace jallaTia.Compression.Tests
 			archive.Password = "right";
 			Assert.Equal(Text, ((ZipFile)archive["secret.txt"]).GetContent());
 
-			archive = Loaded(path);
+			archive = Secret();
 			List<string> asked = new List<string>();
 			archive.OnPasswordRequired += (s, e) => { asked.Add(e.Itemname); e.Password = "right"; e.Cancel = false; };
 			archive.Password = "wrong";
@@ -311,21 +311,28 @@ namespace jallaTia.Compression.Tests
 			await run;
 		}
 
-		void WrongPasswords()
+		// "secret.txt" encrypted with the password "right". Its encryption header is fixed, as one
+		// of random bytes lets a wrong password through the check byte once in 256 times.
+		const string SecretArchive = "UEsDBBQAAQAIAGENjl2PUKAyIgAAABEAAAAKAAAAc2VjcmV0LnR4dNbLOZJiwbJWVpmRsEGVdyib83Zb/oghoG2J3Qdt+c3n/jBQSwECFAAUAAEACABhDY5dj1CgMiIAAAARAAAACgAAAAAAAAAAAAAAAAAAAAAAc2VjcmV0LnR4dFBLBQYAAAAAAQABADgAAABKAAAAAAA=";
+
+		static ZipArchive Secret()
 		{
 			ZipArchive archive = new ZipArchive();
-			archive.Encryption = EncryptionType.StandardEncryption;
-			archive.Password = "right";
-			archive.AddFile(new MemoryStream(Noise), "noise.bin");
-			archive = Loaded(Save(archive, "w.zip"));
+			archive.Load(new MemoryStream(Convert.FromBase64String(SecretArchive)));
+			return archive;
+		}
+
+		void WrongPasswords()
+		{
+			ZipArchive archive = Secret();
 			List<string> errors = new List<string>();
 			archive.OnError += (s, e) => errors.Add(e.Message);
 			archive.Password = "wrong";
-			Assert.False(((ZipFile)archive["noise.bin"]).ExtractTo(new MemoryStream(), "wrong too"));
-			Assert.Equal(new[] { "'noise.bin': Invalid password.", "'noise.bin': Invalid password." }, errors);
+			Assert.False(((ZipFile)archive["secret.txt"]).ExtractTo(new MemoryStream(), "wrong too"));
+			Assert.Equal(new[] { "'secret.txt': Invalid password.", "'secret.txt': Invalid password." }, errors);
 
 			archive.OnPasswordRequired += (s, e) => { e.Password = "still wrong"; e.Cancel = false; };
-			Assert.Throws<ZipException>(() => ((ZipFile)archive["noise.bin"]).ExtractTo(PathOf("x"), true, true, ""));
+			Assert.Throws<ZipException>(() => ((ZipFile)archive["secret.txt"]).ExtractTo(PathOf("x"), true, true, ""));
 		}
 
 		[Fact]

@@ -433,15 +433,15 @@ namespace jallaTia.devCC.Runtime
 				}
 
 				char ch = Get();
-				Dfa tmp = dfa.Next( ch );
+				Dfa nextState = dfa.Next( ch );
 				
-				if( tmp != null )
+				if( nextState != null )
 				{
-					if( tmp.ShortestActions.Length > 0 )
+					if( nextState.ShortestActions.Length > 0 )
 					{
-						return CreateSymbol( tmp.ShortestActions[ 0 ], tmp.ShortestActions, GetLexeme( start ) );
+						return CreateSymbol( nextState.ShortestActions[ 0 ], nextState.ShortestActions, GetLexeme( start ) );
 					}
-					dfaStack.Push( tmp );
+					dfaStack.Push( nextState );
 					continue;
 				}
 

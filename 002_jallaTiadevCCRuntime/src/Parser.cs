@@ -121,7 +121,7 @@ namespace jallaTia.devCC.Runtime
 			while( m_parsing )
 			{
 				Symbol previousSymbol = (Symbol)m_stack.Peek();
-				ArrayList tmp = new ArrayList();
+				ArrayList candidates = new ArrayList();
 				// Each lexed token is expanded into one candidate per id it may stand for. Only
 				// candidates that have an action in the current state, or that are skippable, are
 				// kept.
@@ -133,14 +133,14 @@ namespace jallaTia.devCC.Runtime
 						sym.Regex = expectedSymbol.Regex;
 						if( m_actionTable.Exists( previousSymbol.ParserState, sym.Id ) || sym.LexerSkip )
 						{
-							tmp.Add( sym );
+							candidates.Add( sym );
 						}
 					}
 				}
 				
 				int parserAction = 0;
 				int[] parserActions = null;
-				Symbol[] currentSymbols = (Symbol[])tmp.ToArray( typeof( Symbol ) );
+				Symbol[] currentSymbols = (Symbol[])candidates.ToArray( typeof( Symbol ) );
 				// 0: select symbol, 1: resolve actions, 2: apply action, 3: recover
 				int step = currentSymbols.Length > 0 ? 0 : 3;
 				for( ; ; )
@@ -339,8 +339,7 @@ namespace jallaTia.devCC.Runtime
             {
                 targetType = "string";
             }
-            string type = targetType;
-            switch( type )
+            switch( targetType )
             {
                 case "string":
                 case "String":

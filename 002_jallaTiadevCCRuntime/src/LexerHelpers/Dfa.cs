@@ -56,8 +56,7 @@ namespace jallaTia.devCC.Runtime.LexerHelpers
 				Charset charset = (Charset)de.Key;
 				if (charset.m_alphabet.ContainsKey(ch)) 
 				{
-					Dfa state = (Dfa)de.Value;
-					return state;
+					return (Dfa)de.Value;
 				}
 			}
 			if (m_map.ContainsKey('\uFFFD')) 
@@ -79,8 +78,8 @@ namespace jallaTia.devCC.Runtime.LexerHelpers
 			// Sorting puts negative actions first; ShortestActions picks only those, returned
 			// positive and ascending.
 			Array.Sort(m_actions);
-			Int32 index = reader.ReadUInt16();
-			for (Int32 i = 0; i < index; i++) 
+			Int32 edgeCount = reader.ReadUInt16();
+			for (Int32 i = 0; i < edgeCount; i++) 
 			{
 				UInt16 key = reader.ReadUInt16();
 				// UInt16.MaxValue marks a charset edge: a charset index follows instead of a
@@ -102,27 +101,27 @@ namespace jallaTia.devCC.Runtime.LexerHelpers
 
 		public void ReMap() 
 		{
-			Hashtable m_copy = new Hashtable();
+			Hashtable copy = new Hashtable();
 			foreach (DictionaryEntry d in m_map) 
 			{
 				Dfa state = (Dfa)m_lexer.m_dfaStates[d.Value];
 				// Edges to state numbers not in m_dfaStates are dropped.
 				if (state != null) 
 				{
-					m_copy[d.Key] = state;
+					copy[d.Key] = state;
 				}
 			}
-			this.m_map = m_copy;
-			m_copy = new Hashtable();
+			this.m_map = copy;
+			copy = new Hashtable();
 			foreach (DictionaryEntry de in m_charsetMap) 
 			{
 				Dfa state = (Dfa) m_lexer.m_dfaStates[de.Value];
 				if (state != null) 
 				{
-					m_copy[de.Key] = state;
+					copy[de.Key] = state;
 				}
 			}
-			this.m_charsetMap = m_copy;
+			this.m_charsetMap = copy;
 		}
 
 		public static int[] GetAbsoluteActions(int[] actions)

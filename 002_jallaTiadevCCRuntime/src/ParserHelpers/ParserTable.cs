@@ -129,8 +129,8 @@ namespace jallaTia.devCC.Runtime.ParserHelpers
 				// it.
 				if (cols > 0)
 				{
-					System.Collections.Hashtable Columns = new Hashtable();
-					Table[row] = Columns;
+					Hashtable columns = new Hashtable();
+					Table[row] = columns;
 					for (Int32 k = 0; k < cols; k++)
 					{
 						Int32 column = reader.ReadInt32();
@@ -143,11 +143,11 @@ namespace jallaTia.devCC.Runtime.ParserHelpers
 							{
 								a[z] = reader.ReadInt32();
 							}
-							Columns[column] = a;
+							columns[column] = a;
 						}
 						else
 						{
-							Columns[column] = actions;
+							columns[column] = actions;
 						}
 					}
 				}

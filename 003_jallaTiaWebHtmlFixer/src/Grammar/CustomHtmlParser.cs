@@ -40,7 +40,7 @@ namespace jallaTia.Web.HtmlFixer.Grammar
                 // Only the first symbol returned by Next is handled on each pass.
                 var tok = (Token) m_lexer.Next()[0];
 
-                var bAccepted = false;
+                var advanced = false;
                 switch (tok.TokenType)
                 {
                     case TokenType.SCRIPT_FULL:
@@ -99,16 +99,15 @@ namespace jallaTia.Web.HtmlFixer.Grammar
                     {
                         // Token types not listed advance the lexer without Accept. Every listed
                         // type, including the server tags, is accepted.
-                        bAccepted = true;
+                        advanced = true;
                         m_lexer.Advance();
                         break;
                     }
                 }
 
-                if (!bAccepted)
+                if (!advanced)
                 {
                     m_lexer.Accept(tok);
-                    bAccepted = false;
                 }
             }
 
@@ -126,8 +125,7 @@ namespace jallaTia.Web.HtmlFixer.Grammar
 
             for (var i = 0; i < parameters.Length; i++)
             {
-                var m = valueGroup.Captures[i].Value;
-                parameters[i] = new TagParameter(nameGroup.Captures[i].Value, m);
+                parameters[i] = new TagParameter(nameGroup.Captures[i].Value, valueGroup.Captures[i].Value);
             }
 
             return parameters;

@@ -29,12 +29,11 @@ namespace jallaTia.Web.HtmlFixer.Grammar
         TAG_END, //tokens
         TEXTWITHOUTLESSTHAN, //tokens
         TEXTWITHLESSTHAN, //tokens
-        ERROR = 2147483647
+        ERROR = int.MaxValue
     }
 
     /// <summary>
-    /// These ids share one number space with the token ids and are not referenced by the shown
-    /// code.
+    /// These ids share one number space with the token ids.
     /// </summary>
     public enum NonTerminalType
     {
@@ -59,7 +58,7 @@ namespace jallaTia.Web.HtmlFixer.Grammar
         #endregion
 
         #region Constructors
-        public Token(int tokenId, int[] allIds, string tokenText) : base(tokenId, allIds, (object) tokenText)
+        public Token(int tokenId, int[] allIds, string tokenText) : base(tokenId, allIds, tokenText)
         {
             IsTerminal = true;
             // The raw id is cast directly, so an id with no enum member still becomes a TokenType

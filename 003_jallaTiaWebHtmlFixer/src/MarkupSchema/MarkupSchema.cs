@@ -93,11 +93,11 @@ namespace jallaTia.Web.HtmlFixer.MarkupSchema
                         {
                             // The split does no trimming: "a, b" looks up " b". An undeclared
                             // group name returns null and throws on .Elements.
-                            foreach (var attributeName in xmlAttr.InnerText.Split(','))
+                            foreach (var groupName in xmlAttr.InnerText.Split(','))
                             {
                                 // The group stores the same Element object as Elements, so later
                                 // changes to the element show through the group.
-                                ElementGroups[attributeName].Elements.Add(Elements[elementName]);
+                                ElementGroups[groupName].Elements.Add(Elements[elementName]);
                             }
                         }
                             break;

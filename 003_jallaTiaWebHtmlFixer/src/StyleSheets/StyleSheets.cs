@@ -69,7 +69,7 @@ namespace jallaTia.Web.HtmlFixer.StyleSheets {
 			char protectionChar = '\0';
 			int openBracketPosition = -1;
 			int index=0;
-			bool breakLoop=false;
+			bool isOpenBracket=false;
 			foreach(char chr in cssString.ToCharArray()) {
 				
 				if (chr=='\"' || chr=='\'') {
@@ -87,7 +87,7 @@ namespace jallaTia.Web.HtmlFixer.StyleSheets {
 					if (chr=='{') {
 						inline=new StringBuilder();
 						openBracketPosition=index;
-						breakLoop=true;
+						isOpenBracket=true;
 					} else if (chr=='}' && openBracketPosition!=-1) {
 						string styles=inline.ToString().TrimStart();
 						output.Append(ProcessStyleSheetInline(styles,processOptions));
@@ -95,12 +95,12 @@ namespace jallaTia.Web.HtmlFixer.StyleSheets {
 					}
 				}
 
-				if (breakLoop || openBracketPosition==-1) {
+				if (isOpenBracket || openBracketPosition==-1) {
 					output.Append(chr);
 				} else {
 					inline.Append(chr);
 				}
-				breakLoop=false;
+				isOpenBracket=false;
 				index++;
 			}
 			return output.ToString();

@@ -28,8 +28,7 @@ namespace jallaTia.Web.HtmlFixer.TagTypes {
 		public override bool Equals(object obj) {
 			if (!(obj is HtmlElement))
 				return base.Equals(obj);
-			bool isEqual = String.Compare(((HtmlElement)obj).Name,m_tagName,true) == 0;
-			return isEqual;
+			return String.Compare(((HtmlElement)obj).Name,m_tagName,true) == 0;
 		}
 		/// <summary>
 		/// Get/Set the Tag Name

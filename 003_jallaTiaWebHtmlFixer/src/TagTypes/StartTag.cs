@@ -47,15 +47,13 @@ namespace jallaTia.Web.HtmlFixer.TagTypes {
 					}
 				}
 			}
-			
-			returnVal.TrimEnd(' ');
 
 			if(m_isEmpty)
 				returnVal += " />";
 			else
 				returnVal += ">";
 
-			return returnVal.ToString();
+			return returnVal;
 		}
 	}
 

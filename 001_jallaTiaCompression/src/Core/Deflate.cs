@@ -432,10 +432,10 @@ namespace jallaTia.Compression.Core
 						// Uses the stream's own Adler-32 generator to checksum the dictionary. It
 						// is reset afterwards so the trailer covers only the data fed in later.
 						m_checksumGenerator.Compute(m_zlibDictionary, 0, m_zlibDictionary.Length);
-						int alder32Checksum = (int)m_checksumGenerator.Checksum;
+						int adler32Checksum = (int)m_checksumGenerator.Checksum;
 						// Write higher 2 bytes first
-						m_output.Write((ushort)(alder32Checksum >> 16), true);
-						m_output.Write((ushort)(alder32Checksum & 0xffff), true);
+						m_output.Write((ushort)(adler32Checksum >> 16), true);
+						m_output.Write((ushort)(adler32Checksum & 0xffff), true);
 						m_checksumGenerator.Reset();
 					}
 				}
@@ -730,7 +730,7 @@ namespace jallaTia.Compression.Core
 					// 10 of the order is the last nonzero one, 11 entries are sent.
 					int treeLengthOrderIndex = 4;
 					
-					for(int i = RepeatCodeLength11_138Times;i > treeLengthOrderIndex;i--)
+					for(int i = CodeLengthCodeCount - 1;i > treeLengthOrderIndex;i--)
 					{
 						if(m_codeLengthTree.CodeLengths[CodeLengthAlphabetOrder[i]] > 0)
 						{
@@ -739,9 +739,9 @@ namespace jallaTia.Compression.Core
 						}
 					}
 					
-					// 3 bits per code-length entry plus 17. That 17 is the 5+5+4 HLIT/HDIST/HCLEN
-					// bits plus the 3-bit block header.
-					int codeLengthTableSize = (treeLengthOrderIndex * 3) + RepeatCodeLength3_10Times;
+					// 3 bits per code-length entry, the 5+5+4 HLIT/HDIST/HCLEN bits and the 3-bit
+					// block header.
+					int codeLengthTableSize = (treeLengthOrderIndex * 3) + 5 + 5 + 4 + 3;
 					
 					dynamicHeaderBits	= 
 							codeLengthTableSize
@@ -804,7 +804,7 @@ namespace jallaTia.Compression.Core
 			// there, because the code-length tree is unchanged between the two calls.
 			int treeLengthOrderIndex = 4;
 			
-			for(int i = RepeatCodeLength11_138Times;i > treeLengthOrderIndex;i--)
+			for(int i = CodeLengthCodeCount - 1;i > treeLengthOrderIndex;i--)
 			{
 				if(m_codeLengthTree.CodeLengths[CodeLengthAlphabetOrder[i]] > 0)
 				{
@@ -813,7 +813,7 @@ namespace jallaTia.Compression.Core
 				}
 			}
 			
-			int codeLengthTableSize = (treeLengthOrderIndex * 3) + RepeatCodeLength3_10Times;
+			int codeLengthTableSize = (treeLengthOrderIndex * 3) + 5 + 5 + 4 + 3;
 			
 			// Writes the whole block header and code-length table at once or not at all. A partial
 			// write would break resumption, since only the state is kept.
@@ -948,32 +948,32 @@ namespace jallaTia.Compression.Core
 					//	calculate the length code
 					
 					int	lengthCode		= CalculateLengthCode(length);
-					int lengthCodetBits	= (int)m_literalLengthTree.CodeLengths[lengthCode];
+					int lengthCodeBits	= (int)m_literalLengthTree.CodeLengths[lengthCode];
 					int	lengthBitsLength= 0;
 					
 					if(lengthCode < 285)
 					{
 						// Integer division means lengthCode 265..268 gives 1 extra bit. Code 285
 						// has none.
-						lengthBitsLength = (int)Math.Floor(Math.Max(0f, ((lengthCode - 261) / 4)));
+						lengthBitsLength = Math.Max(0, (lengthCode - 261) / 4);
 					}
 					
 					int distanceCode		= CalculateDistanceCode(distance);
 					int distanceCodeBits	= (int)m_distanceTree.CodeLengths[distanceCode];
-					int distanceBitsLength	= (int)Math.Floor(Math.Max(0f, (distanceCode / 2) - 1));
+					int distanceBitsLength	= Math.Max(0, (distanceCode / 2) - 1);
 					
-					tokenBits = lengthCodetBits + lengthBitsLength + distanceCodeBits + distanceBitsLength;
+					tokenBits = lengthCodeBits + lengthBitsLength + distanceCodeBits + distanceBitsLength;
 					
 					if(tokenBits > outputBitsAvailable)
 					{
 						break;
 					}
 
-					m_output.WriteBits(m_literalLengthTree.Codes[lengthCode], lengthCodetBits);
+					m_output.WriteBits(m_literalLengthTree.Codes[lengthCode], lengthCodeBits);
 					if(lengthBitsLength > 0)
 					{
-						// WriteBits presumably keeps only the low bits, so the full value carries
-						// the extra bits.
+						// WriteBits keeps only the low bits, so the full value carries the extra
+						// bits.
 						m_output.WriteBits((uint)length, lengthBitsLength);
 					}
 

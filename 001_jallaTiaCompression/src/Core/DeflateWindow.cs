@@ -282,34 +282,34 @@ namespace jallaTia.Compression.Core
                 // is no longer.
                 if (matchLen <= m_lazyLength)
                 {
-                    int prevLength;
+                    int nextMatchLen;
                     int nextMatchPos=0;
                     int nextMatchHead = this.InsertString(ref hash);
                     if (nextMatchHead != 0)
                     {
                         // The search depth is doubled when the current match is already at least
                         // goodLength.
-                        prevLength = this.ScanMatch(nextMatchHead, out nextMatchPos, matchLen < m_goodLength ? m_searchDepth : m_searchDepth << 1, m_niceLength);
-                        if (m_position + prevLength > m_end)
+                        nextMatchLen = this.ScanMatch(nextMatchHead, out nextMatchPos, matchLen < m_goodLength ? m_searchDepth : m_searchDepth << 1, m_niceLength);
+                        if (m_position + nextMatchLen > m_end)
                         {
-                            prevLength = m_end - m_position;
+                            nextMatchLen = m_end - m_position;
                         }
                     }
                     else 
                     {
-                        prevLength = 0;
+                        nextMatchLen = 0;
                     }
 
                     // The later match wins, so the skipped byte is emitted as a literal together
                     // with that match.
-                    if (prevLength > matchLen)
+                    if (nextMatchLen > matchLen)
                     {
                         nextToken.HasSymbol = true;
                         nextToken.Symbol = m_window[m_position - 1];
                         nextToken.Position = nextMatchPos;
-                        nextToken.Length = prevLength;
+                        nextToken.Length = nextMatchLen;
                         m_position++;
-                        matchLen = prevLength;
+                        matchLen = nextMatchLen;
                         this.InsertStrings(ref hash, matchLen);
                     }
                     else

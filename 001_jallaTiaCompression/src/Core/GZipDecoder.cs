@@ -42,7 +42,7 @@ namespace jallaTia.Compression.Core
 
         public bool ReadHeader()
         {
-            int magicByte;
+            int value;
             while(true)
             {
                 switch (m_state)
@@ -50,11 +50,11 @@ namespace jallaTia.Compression.Core
                     case GZipState.ReadMagic :
                         // The magic number is read as one 16-bit value, so bytes 0x1F, 0x8B arrive
                         // as 0x8B1F.
-                        if ((magicByte = m_input.ReadBits(16)) < 0)
+                        if ((value = m_input.ReadBits(16)) < 0)
                         {
                             return false;
                         }
-                        if (magicByte != 0x8B1F)
+                        if (value != 0x8B1F)
                         {
                             throw new CompressionException("Invalid GZip Header."); 
                         }         
@@ -62,12 +62,12 @@ namespace jallaTia.Compression.Core
                         break;
 
                     case GZipState.ReadCM : 
-                        if ((magicByte = m_input.ReadBits(8)) < 0)
+                        if ((value = m_input.ReadBits(8)) < 0)
                         {
                             return false;
                         }
                         // Method 8 is the only compression method accepted.
-                        if (magicByte != 8)
+                        if (value != 8)
                         {
                             throw new CompressionException("Unsupported Compression Method.");
                         }
@@ -75,11 +75,11 @@ namespace jallaTia.Compression.Core
                         break;
 
                     case GZipState.ReadFLG : 
-                        if ((magicByte = m_input.ReadBits(8)) < 0)
+                        if ((value = m_input.ReadBits(8)) < 0)
                         {
                             return false;
                         }
-                        m_flag = magicByte;
+                        m_flag = value;
                         m_state = GZipState.ReadNext6Bytes;
                         break;
 
@@ -89,7 +89,7 @@ namespace jallaTia.Compression.Core
                         // ignoring next 6 bytes 
                         while (m_counter < 6)
                         {
-                            if ((magicByte = m_input.ReadBits(8)) < 0)
+                            if ((value = m_input.ReadBits(8)) < 0)
                             {
                                 return false;
                             }
@@ -103,11 +103,11 @@ namespace jallaTia.Compression.Core
                         // skipped.
                         if ((m_flag & 0x04) > 0)
                         {
-                            if ((magicByte = m_input.ReadBits(16)) < 0)
+                            if ((value = m_input.ReadBits(16)) < 0)
                             {
                                 return false;
                             }
-                            m_extraDataLen = magicByte;
+                            m_extraDataLen = value;
                             m_counter = 0;
                             m_state = GZipState.ReadXLenData; 
                         }
@@ -120,7 +120,7 @@ namespace jallaTia.Compression.Core
                     case GZipState.ReadXLenData : 
                         while (m_counter < m_extraDataLen)
                         {
-                            if ((magicByte = m_input.ReadBits(8) ) < 0)
+                            if ((value = m_input.ReadBits(8) ) < 0)
                             {
                                 return false;
                             }
@@ -156,7 +156,7 @@ namespace jallaTia.Compression.Core
                         // FHCRC: the 16-bit header checksum is read but not checked.
                         if ((m_flag & 0x02) > 0)
                         {
-                            if ((magicByte = m_input.ReadBits(16) ) < 0)
+                            if ((value = m_input.ReadBits(16) ) < 0)
                             {
                                 return false;
                             }

@@ -99,11 +99,11 @@ namespace jallaTia.Compression.Zip
 				if(!IsInsideDirectory(targetDirectory, fullfilename))
 					throw new ZipException(string.Format("Item '{0}' would be extracted outside the target directory '{1}'.", this.FullName, targetDirectory));
 
-				string tempfolder = System.IO.Path.GetDirectoryName(fullfilename);
+				string targetFolder = System.IO.Path.GetDirectoryName(fullfilename);
 
 				// Without this, opening the file fails when the folder does not yet exist.
-				if(!System.IO.Directory.Exists(tempfolder))
-					System.IO.Directory.CreateDirectory(tempfolder);
+				if(!System.IO.Directory.Exists(targetFolder))
+					System.IO.Directory.CreateDirectory(targetFolder);
 
 				
 				if(System.IO.File.Exists(fullfilename))

@@ -142,15 +142,15 @@ namespace jallaTia.Compression.Zip
 
 		internal int LocalFileHeaderSize
 		{
-			get { return (int) 
-				(30 + OEMEncoding.sm_currentOemEncoding.GetByteCount(m_filename) + m_extraFields.Length);
+			get { return
+				(ZipConstants.LocalHeaderSize + OEMEncoding.sm_currentOemEncoding.GetByteCount(m_filename) + m_extraFields.Length);
 			}
 		}
 
 		internal int CentralFileHeaderSize
 		{
-			get { return (int)
-				(46 + OEMEncoding.sm_currentOemEncoding.GetByteCount(m_filename) + m_extraFields.Length + OEMEncoding.sm_currentOemEncoding.GetByteCount(m_comment));
+			get { return
+				(ZipConstants.CentralHeaderSize + OEMEncoding.sm_currentOemEncoding.GetByteCount(m_filename) + m_extraFields.Length + OEMEncoding.sm_currentOemEncoding.GetByteCount(m_comment));
 			}
 		}
 
@@ -310,101 +310,101 @@ namespace jallaTia.Compression.Zip
 		{
 			bool dataInfoIsZip64 = false;
 
-			MemoryStream ms = null;
-			BinaryWriter bw = null;
+			MemoryStream zip64FieldStream = null;
+			BinaryWriter zip64FieldWriter = null;
 
-			MemoryStream ms1 = null;
-			BinaryReader br1 = null;
-			MemoryStream ms2 = null;
-			BinaryWriter bw2 = null;
+			MemoryStream oldFieldsStream = null;
+			BinaryReader oldFieldsReader = null;
+			MemoryStream newFieldsStream = null;
+			BinaryWriter newFieldsWriter = null;
 
 			try
 			{
-				bool m_uncompressedSizeIsZip64 = m_uncompressedSize > ZipFile.ZIP64_MAGICVAL - 1;
-				bool m_compressedSizeIsZip64 = m_compressedSize > ZipFile.ZIP64_MAGICVAL - 1;
-				bool m_SizesAreZip64 = m_uncompressedSizeIsZip64 || m_compressedSizeIsZip64;
-				bool m_startOffsetIsZip64 = m_startOffset > ZipFile.ZIP64_MAGICVAL - 1;
-				bool m_diskNumberStartIsZip64 = m_diskNumberStart > ZipFile.ZIP64_MAGICVALFORDISK - 1;
+				bool uncompressedSizeIsZip64 = m_uncompressedSize > ZipFile.ZIP64_MAGICVAL - 1;
+				bool compressedSizeIsZip64 = m_compressedSize > ZipFile.ZIP64_MAGICVAL - 1;
+				bool sizesAreZip64 = uncompressedSizeIsZip64 || compressedSizeIsZip64;
+				bool startOffsetIsZip64 = m_startOffset > ZipFile.ZIP64_MAGICVAL - 1;
+				bool diskNumberStartIsZip64 = m_diskNumberStart > ZipFile.ZIP64_MAGICVALFORDISK - 1;
 
-				if (m_uncompressedSizeIsZip64 || m_compressedSizeIsZip64 ||
-					isCentralFileHeader && (m_startOffsetIsZip64 || m_diskNumberStartIsZip64))
+				if (uncompressedSizeIsZip64 || compressedSizeIsZip64 ||
+					isCentralFileHeader && (startOffsetIsZip64 || diskNumberStartIsZip64))
 				{
 					dataInfoIsZip64 = true;
 					m_versionMadeBy = ZipFile.IdVersionNeededToExtractZip64;
 					m_versionNeededToExtract = ZipFile.IdVersionNeededToExtractZip64;
 
-					ms = new MemoryStream();
-					bw = new BinaryWriter(ms);
+					zip64FieldStream = new MemoryStream();
+					zip64FieldWriter = new BinaryWriter(zip64FieldStream);
 
 					int dataSize = 0;
 
-					if (m_uncompressedSizeIsZip64 || (!isCentralFileHeader && m_SizesAreZip64))
+					if (uncompressedSizeIsZip64 || (!isCentralFileHeader && sizesAreZip64))
 					{
 						dataSize = dataSize + 8;
 					}
-					if (m_compressedSizeIsZip64 || (!isCentralFileHeader && m_SizesAreZip64))
+					if (compressedSizeIsZip64 || (!isCentralFileHeader && sizesAreZip64))
 					{
 						dataSize = dataSize + 8;
 					}
-					if (m_startOffsetIsZip64)
+					if (startOffsetIsZip64)
 					{
 						dataSize = dataSize + 8;
 					}
-					if (m_diskNumberStartIsZip64)
+					if (diskNumberStartIsZip64)
 					{
 						dataSize = dataSize + 4;
 					}
-					bw.Write((ushort)1);
-					bw.Write((ushort)dataSize);
+					zip64FieldWriter.Write((ushort)1);
+					zip64FieldWriter.Write((ushort)dataSize);
 
-					if (m_uncompressedSizeIsZip64 || (!isCentralFileHeader && m_SizesAreZip64))
+					if (uncompressedSizeIsZip64 || (!isCentralFileHeader && sizesAreZip64))
 					{
-						bw.Write((UInt64)m_uncompressedSize);
+						zip64FieldWriter.Write(m_uncompressedSize);
 					}
-					if (m_compressedSizeIsZip64 || (!isCentralFileHeader && m_SizesAreZip64))
+					if (compressedSizeIsZip64 || (!isCentralFileHeader && sizesAreZip64))
 					{
-						bw.Write((UInt64)m_compressedSize);
+						zip64FieldWriter.Write(m_compressedSize);
 					}
-					if (m_startOffsetIsZip64)
+					if (startOffsetIsZip64)
 					{
-						bw.Write((UInt64)m_startOffset);
+						zip64FieldWriter.Write((UInt64)m_startOffset);
 					}
-					if (m_diskNumberStartIsZip64)
+					if (diskNumberStartIsZip64)
 					{
-						bw.Write((UInt32)m_diskNumberStart);
+						zip64FieldWriter.Write((UInt32)m_diskNumberStart);
 					}
 
 				}
 
-				ms2 = new MemoryStream();
-				bw2 = new BinaryWriter(ms2);
+				newFieldsStream = new MemoryStream();
+				newFieldsWriter = new BinaryWriter(newFieldsStream);
 
-				ms1 = new MemoryStream(m_extraFields);
-				br1 = new BinaryReader(ms1);
+				oldFieldsStream = new MemoryStream(m_extraFields);
+				oldFieldsReader = new BinaryReader(oldFieldsStream);
 
-				while (ms1.Position < ms1.Length)
+				while (oldFieldsStream.Position < oldFieldsStream.Length)
 				{
-					ushort tag = br1.ReadUInt16();
-					ushort dataSize = br1.ReadUInt16();
+					ushort tag = oldFieldsReader.ReadUInt16();
+					ushort dataSize = oldFieldsReader.ReadUInt16();
 					if (tag!=0x0001)
 					{
 					
-						bw2.Write(tag);
-						bw2.Write(dataSize);
-						bw2.Write(br1.ReadBytes(dataSize));
+						newFieldsWriter.Write(tag);
+						newFieldsWriter.Write(dataSize);
+						newFieldsWriter.Write(oldFieldsReader.ReadBytes(dataSize));
 					}
 					else
 					{
-						br1.BaseStream.Position += dataSize;
+						oldFieldsReader.BaseStream.Position += dataSize;
 					}
 				}
 
-				if (ms != null)
+				if (zip64FieldStream != null)
 				{
-					bw2.Write(ms.ToArray());
+					newFieldsWriter.Write(zip64FieldStream.ToArray());
 				}
 
-				m_extraFields = ms2.ToArray();
+				m_extraFields = newFieldsStream.ToArray();
 
 				return dataInfoIsZip64;
 			}
@@ -414,12 +414,12 @@ namespace jallaTia.Compression.Zip
 			}
 			finally
 			{
-				if (bw != null)
-					bw.Close();
-				if (bw2 != null)
-					bw2.Close();
-				if (br1 != null)
-					br1.Close();
+				if (zip64FieldWriter != null)
+					zip64FieldWriter.Close();
+				if (newFieldsWriter != null)
+					newFieldsWriter.Close();
+				if (oldFieldsReader != null)
+					oldFieldsReader.Close();
 			}
 		}
 
@@ -522,7 +522,7 @@ namespace jallaTia.Compression.Zip
 				// write password header if PKWare encryption
 				if (encryptionConfiguration != null && encryptionConfiguration.m_encryptionType == EncryptionType.StandardEncryption)
 				{
-					WriteStandardEncryptionHeader(baseStream, encryptionConfiguration.m_password, (long) m_crc32);
+					WriteStandardEncryptionHeader(baseStream, encryptionConfiguration.m_password, m_crc32);
 				}
 
 				bool zipStreamEncryptionSet = true;
@@ -565,7 +565,7 @@ namespace jallaTia.Compression.Zip
 						}
 					}
 
-					totalBytesRead += (long) bytesRead;
+					totalBytesRead += bytesRead;
 
 					m_container.m_archiveStream.m_archive.DoOnProgress(totalBytesRead, originalFileLength,
 						string.Format("Adding item {1} of {2} ('{0}')",
@@ -614,7 +614,7 @@ namespace jallaTia.Compression.Zip
 
 		internal ItemReadingResult ReadFileData(ZipStream zipStream, Stream baseStream, Stream targetStream, bool firstDisk, int itemCount)
 		{
-			byte passwordNotEnteredPreviously;
+			byte passwordSource;
 
 			ulong storedCompressedSize;
 
@@ -640,7 +640,7 @@ namespace jallaTia.Compression.Zip
 						zipStream.m_operatedBytes = 0;
 					}
 
-					passwordNotEnteredPreviously = 0;
+					passwordSource = 0;
 
 					while (true)
 					{
@@ -666,25 +666,25 @@ namespace jallaTia.Compression.Zip
 									this.Encryption;
 
 								// A source whose password failed gives way to the next one.
-								if (passwordNotEnteredPreviously < 0x01 && (((ZipFile) m_container).m_encryptedByMe || 
+								if (passwordSource < 0x01 && (((ZipFile) m_container).m_encryptedByMe || 
 									(((ZipFile) m_container).m_password != null && ((ZipFile) m_container).m_password.Length > 0)))
 								{
 									zipStream.m_decompressionStream.m_encryptionConfiguration.m_password = 
 										((ZipFile) m_container).m_password;
-									passwordNotEnteredPreviously = 0x01;		// old password ready to use
+									passwordSource = 0x01;		// old password ready to use
 								}
-								else if (passwordNotEnteredPreviously < 0x02 && zipStream.m_archive.m_lastSuccesfulPassword.Length > 0)
+								else if (passwordSource < 0x02 && zipStream.m_archive.m_lastSuccesfulPassword.Length > 0)
 								{
 									zipStream.m_decompressionStream.m_encryptionConfiguration.m_password = 
 										zipStream.m_archive.m_lastSuccesfulPassword;
-									passwordNotEnteredPreviously = 0x02;		// last successful password ready to use
+									passwordSource = 0x02;		// last successful password ready to use
 								}
-								else if (passwordNotEnteredPreviously < 0x03 && zipStream.m_archive.m_password != null && zipStream.m_archive.m_password.Length > 0)
+								else if (passwordSource < 0x03 && zipStream.m_archive.m_password != null && zipStream.m_archive.m_password.Length > 0)
 								{
 									// global password is stored in the archive object, use that one
 									zipStream.m_decompressionStream.m_encryptionConfiguration.m_password = 
 										zipStream.m_archive.m_password;
-									passwordNotEnteredPreviously = 0x03;		// same (global) password entered 
+									passwordSource = 0x03;		// same (global) password entered 
 								}
 								else
 								{
@@ -692,7 +692,7 @@ namespace jallaTia.Compression.Zip
 										ref userPassword,
 										m_filename,
 										ref cancelWithoutPassword);
-									passwordNotEnteredPreviously = 0x04;
+									passwordSource = 0x04;
 
 									if (cancelWithoutPassword)
 										return ItemReadingResult.CancelledByUser;
@@ -714,9 +714,9 @@ namespace jallaTia.Compression.Zip
 								TraditionalEncryption.DecryptBlock(header, 0, header.Length);            	
 
 								// The check byte is the CRC's high byte, or the time's with a data descriptor.
-								if (header[GetDecryptionHeaderLength()-1] != (byte) ((m_generalPurposeBitFlags & 8) != 0 ? (uint) m_lastModifiedFileTime >> 8 : m_crc32 >> 24))
+								if (header[GetDecryptionHeaderLength()-1] != (byte) ((m_generalPurposeBitFlags & (int) GeneralPurposeBitFlags.HasDataDescriptor) != 0 ? (uint) m_lastModifiedFileTime >> 8 : m_crc32 >> 24))
 								{
-									if (passwordNotEnteredPreviously == 0x04)
+									if (passwordSource == 0x04)
 									{
 										throw new ZipException(
 											String.Format("'{0}': Invalid password.",
@@ -727,7 +727,7 @@ namespace jallaTia.Compression.Zip
 
 									// If the user entered a password before stored in the archive,
 									// do not raise the PasswordRequired event to ask the user again, start with old password...
-									switch(passwordNotEnteredPreviously)
+									switch(passwordSource)
 									{
 										case 0x02:
 											// forget the last successful password since it is not correct now
@@ -780,9 +780,9 @@ namespace jallaTia.Compression.Zip
 							// for other formats, therefore this cast.
 							while (m_remainingSize > 0)
 							{
-								bytesRead = (int) Math.Min((long) bufferSize, m_remainingSize);
+								bytesRead = (int) Math.Min(bufferSize, m_remainingSize);
 
-								int read = (int) baseStream.Read(buffer, 0, (int) bytesRead);
+								int read = baseStream.Read(buffer, 0, bytesRead);
 								m_remainingSize -= read;
 
 								zipStream.m_operatedBytes += read;
@@ -815,7 +815,7 @@ namespace jallaTia.Compression.Zip
 							int bytesRead = 0;
 							byte [] buffer = new byte[ bufferSize ];
 
-							while((bytesRead = (int) zipStream.m_decompressionStream.Read(buffer, 0, buffer.Length)) > 0)
+							while((bytesRead = zipStream.m_decompressionStream.Read(buffer, 0, buffer.Length)) > 0)
 							{
 								targetStream.Write(buffer, 0, bytesRead);
 								zipStream.m_crc32.Compute(buffer, 0, bytesRead);
@@ -850,7 +850,7 @@ namespace jallaTia.Compression.Zip
 								throw new ZipException("Inflater not finished!");
 							}
 
-							if ((m_generalPurposeBitFlags & 8) == 0 && 
+							if ((m_generalPurposeBitFlags & (int) GeneralPurposeBitFlags.HasDataDescriptor) == 0 && 
 								(zipStream.m_decompressionStream.m_inflater.TotalInput != (int)m_compressedSize - (this.IsEncrypted ? GetDecryptionHeaderLength() : 0) ||
 								zipStream.m_decompressionStream.m_inflater.TotalOutput() != (int) m_uncompressedSize))
 							{
@@ -896,9 +896,7 @@ namespace jallaTia.Compression.Zip
 
 		internal int GetDecryptionHeaderLength()
 		{
-			const int traditionalDecryptionHeaderLength = 12;
-
-			return traditionalDecryptionHeaderLength;
+			return ZipConstants.CryptoHeaderSize;
 		}
 		#endregion
 
@@ -919,7 +917,7 @@ namespace jallaTia.Compression.Zip
 
 		internal CompressionLevel FromNumberToCompressionLevel(ushort generalPurposeBitFlags)
 		{
-			if (m_compressionMethod != 8)
+			if (m_compressionMethod != (int) CompressionMethod.Deflated)
 				return CompressionLevel.NoCompression;
 
 			int cmpFlags = generalPurposeBitFlags & 0x06;
